@@ -1,0 +1,8 @@
+namespace EvteNix {
+    internal enum Gs1AiTextFormat {
+        Raw,
+        Spaced,
+        Bracketed,
+        Parenthesized
+    }
+}

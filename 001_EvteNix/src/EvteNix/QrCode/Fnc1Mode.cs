@@ -1,0 +1,7 @@
+namespace EvteNix.QrCode {
+    internal enum Fnc1Mode {
+        None,
+        Gs1,
+        Aim
+    }
+}
