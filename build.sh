@@ -6,5 +6,6 @@ dotnet build Zenvitor.sln -c Release -nologo
 passed=0; failed=0
 run() { if "$@"; then passed=$((passed+1)); else failed=$((failed+1)); echo "FAILED: $*"; fi; }
 run mono 001_EvteNix/example/bin/Release/net48/EvteNix.Example.exe
+run bash tests/dbupdater.sh
 echo "$passed passed, $failed failed"
 [ "$failed" -eq 0 ]
