@@ -46,6 +46,11 @@ namespace Zenvitor.SystemAdmin
                     dark = Profiles(owner, session, dark, profile);
                     continue;
                 }
+                if (action == 4 || action == 5)
+                {
+                    UserManagementService.ChangeAccess(session, id, action == 4);
+                    continue;
+                }
                 if (action != 1 && action != 2) continue;
                 // Action 1 creates a user (id 0), action 2 edits the selected one.
                 dark = Edit(owner, session, action == 1 ? 0L : id, dark);

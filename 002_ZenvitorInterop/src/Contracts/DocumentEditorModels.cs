@@ -163,6 +163,7 @@ namespace Zenvitor.Interop.Contracts
         public long Id { get; set; } public long ProfileId { get; set; }
         public int LevelId { get; set; } public bool Blocked { get; set; }
         public bool UsesPos { get; set; } public long WarehouseId { get; set; }
+        public bool CanChangeAccess { get; set; }
         public string FullName { get; set; } = string.Empty;
         public string LoginName { get; set; } = string.Empty;
         public string ProfileName { get; set; } = string.Empty;

@@ -94,6 +94,8 @@ namespace Zenvitor.Interop.UI
         }
     }
 
+    // A shorter repeat of UserDirectoryForm (UserDirectoryForm.cs holds the full one); kept out of the build.
+#if USER_DIRECTORY_REPEAT
     internal sealed class UserDirectoryForm : Form
     {
         internal const int ActionClose = 0;
@@ -540,4 +542,5 @@ namespace Zenvitor.Interop.UI
             return email + Environment.NewLine + phone + Environment.NewLine + warehouse;
         }
     }
+#endif
 }

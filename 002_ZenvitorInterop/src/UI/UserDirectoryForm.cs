@@ -631,4 +631,10 @@ namespace Zenvitor.Interop.UI
             return email + Environment.NewLine + phone + Environment.NewLine + warehouse;
         }
     }
+
+    /// <summary>Named action codes of UserDirectoryForm.SelectedAction.</summary>
+    internal static class UserDirectoryAction
+    {
+        internal const int New = UserDirectoryForm.ActionNew;
+    }
 }
