@@ -12,6 +12,8 @@ namespace Zenvitor.SystemAdmin
     {
         public string AppRoot { get; set; } = @"C:\Zenvitor erp";
         public string Companies { get; set; } = "ZenvitorEmpresas";
+        /// <summary>Base address of the licence pairing portal.</summary>
+        public string LicenseServer { get; set; } = "http://localhost:5087/";
 
         public static AppConfiguration Read()
         {

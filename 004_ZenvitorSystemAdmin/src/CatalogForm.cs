@@ -516,6 +516,8 @@ namespace Zenvitor.SystemAdmin
         }
     }
 
+    // Shorter repeat of CatalogEntryDialog.cs, kept out of the build (see README).
+#if CATALOG_ENTRY_DIALOG_REPEAT
     internal sealed class CatalogEntryDialog : Form
     {
         private readonly CatalogEntry original;
@@ -598,4 +600,5 @@ namespace Zenvitor.SystemAdmin
             MainForm.ApplyPalette(this, ZenvitorThemePalette.For(dark));
         }
     }
+#endif
 }

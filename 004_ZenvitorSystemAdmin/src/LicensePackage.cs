@@ -12,6 +12,7 @@ using System.Linq;
 using System.Text;
 using Zenvitor.DbUpdater;
 
+using Zenvitor.Licensing;
 namespace Zenvitor.SystemAdmin
 {
     internal sealed class LicensePackageEntry

@@ -18,6 +18,7 @@ using System.Windows.Forms;
 using Zenvitor.Interop.UI;
 using QRCoder;
 
+using Zenvitor.Licensing;
 namespace Zenvitor.SystemAdmin
 {
     internal sealed class LicensePairingForm:Form

@@ -18,6 +18,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Zenvitor.DbUpdater;
 
+using Zenvitor.Licensing;
 namespace Zenvitor.SystemAdmin
 {
     internal static class LicenseService
