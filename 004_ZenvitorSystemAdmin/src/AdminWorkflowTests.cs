@@ -229,14 +229,14 @@ namespace Zenvitor.SystemAdmin
         /// </summary>
         private static void CreateDatabase(string path)
         {
-            var type = Type.GetTypeFromProgID("ADOX.Catalog", true);
+            var type = JetEngine.TypeFromProgID("ADOX.Catalog", true);
             var catalog = Activator.CreateInstance(type);
             try
             {
                 ((dynamic)catalog).Create("Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + path);
                 ((dynamic)catalog).ActiveConnection.Close();
             }
-            finally { Marshal.FinalReleaseComObject(catalog); }
+            finally { JetEngine.Release(catalog); }
         }
     }
 }

@@ -53,11 +53,11 @@ namespace Zenvitor.SystemAdmin {
     Sql(c,tx,"UPDATE MOEDAS SET CambioCompra=0,CambioVenda=0,CambioInterno=0,CambioMedio=0,DATA=Null,AlteradoPor=Null");Sql(c,tx,"UPDATE MOEDAS SET CambioCompra=1,CambioVenda=1,CambioInterno=1,CambioMedio=1 WHERE CODIGO='AKZ'");tx.Commit();}}
    // Compaction writes the final file from the working copy, and the COM engine is released even
    // when compaction throws.
-   dynamic engine=Activator.CreateInstance(Type.GetTypeFromProgID("DAO.DBEngine.36",true));try{engine.CompactDatabase(workingCompany,company);}finally{System.Runtime.InteropServices.Marshal.FinalReleaseComObject(engine);}File.Delete(workingCompany);
+   dynamic engine=Activator.CreateInstance(JetEngine.TypeFromProgID("DAO.DBEngine.36",true));try{engine.CompactDatabase(workingCompany,company);}finally{JetEngine.Release(engine);}File.Delete(workingCompany);
    string workingCatalog=catalog+".working.mdb";File.Copy(catalogModel,workingCatalog,false);
    // Every table in the catalogue copy is emptied, without a transaction.
    using(var c=AdminService.Open(workingCatalog,"",true))foreach(string table in Tables(c))Sql(c,null,"DELETE FROM "+Q(table));
-   engine=Activator.CreateInstance(Type.GetTypeFromProgID("DAO.DBEngine.36",true));try{engine.CompactDatabase(workingCatalog,catalog);}finally{System.Runtime.InteropServices.Marshal.FinalReleaseComObject(engine);}File.Delete(workingCatalog);
+   engine=Activator.CreateInstance(JetEngine.TypeFromProgID("DAO.DBEngine.36",true));try{engine.CompactDatabase(workingCatalog,catalog);}finally{JetEngine.Release(engine);}File.Delete(workingCatalog);
    // The source template and catalogue must hash the same as before, proving preparation never
    // altered them.
    if(beforeModel!=Zenvitor.DbUpdater.DatabaseService.HashFile(model)||beforeCatalog!=Zenvitor.DbUpdater.DatabaseService.HashFile(catalogModel))throw new InvalidOperationException("O original mudou durante a preparação.");

@@ -296,9 +296,9 @@ namespace Zenvitor.SystemAdmin
             // Creates the empty Jet file through the ADOX COM catalog; closing its connection and
             // releasing the COM object before the Exec calls keeps the catalog from holding the
             // new file open.
-            dynamic catalog=Activator.CreateInstance(Type.GetTypeFromProgID("ADOX.Catalog",true));
+            dynamic catalog=Activator.CreateInstance(JetEngine.TypeFromProgID("ADOX.Catalog",true));
             try { catalog.Create("Provider=Microsoft.Jet.OLEDB.4.0;Data Source="+path); catalog.ActiveConnection.Close(); }
-            finally { Marshal.FinalReleaseComObject(catalog); }
+            finally { JetEngine.Release(catalog); }
             Exec(path,"CREATE TABLE UTILIZADOR_PERFIL (ID LONG,NOME TEXT(50))");
             Exec(path,"INSERT INTO UTILIZADOR_PERFIL VALUES (-2,'Administrador')");
             Exec(path,"CREATE TABLE UTILIZADOR (ID LONG,NOME TEXT(100),LOGIN_NOME TEXT(20),LOGIN_TIPO LONG,NIVEL_ID LONG,OPTACESSO LONG,PERFIL LONG,ORIGINAL_PASS TEXT(50),LOGIN_PASS TEXT(32))");

@@ -214,7 +214,7 @@ namespace Zenvitor.SystemAdmin
         /// block has re-enabled the form and cleared busy, so they never open over a disabled
         /// window.
         /// </summary>
-        internal async Task InitializeStartupAsync(bool forceNewCompany)
+        internal async Task InitializeStartupAsync(bool forceNewCompany, DatabaseReviewRequest review = null)
         {
             // The flag is set before the first await, so a second call made while the catalog is
             // still loading returns at once instead of starting another load.
@@ -262,6 +262,13 @@ namespace Zenvitor.SystemAdmin
                 busy = false;
                 Enabled = true;
                 UseWaitCursor = false;
+            }
+            // A review sent by the ERP selects its company and asks for a login before comparing.
+            if (review != null)
+            {
+                try { companies.SelectedItem = review.Select((System.Collections.Generic.List<Company>)companies.DataSource); ReviewPage(review); }
+                catch (Exception ex) { Error(ex); }
+                return;
             }
             // At most one dialog opens after startup, and the wizard takes precedence over the
             // first-administrator login.
@@ -616,6 +623,12 @@ namespace Zenvitor.SystemAdmin
                 Run(async delegate { string result = await Task.Run(() => AdminService.Backup(active, directory)); SetStatus("Cópia verificada: " + result); MessageBox.Show(this, result, "Zenvitor | Cópia verificada"); });
                     }
             });
+            ApplyTheme();
+        }
+        private void ReviewPage(DatabaseReviewRequest review)
+        {
+            Page("Comparar e atualizar a base", "O ERP detetou diferenças na base " + review.Database + ".\r\nEntre com uma conta de administrador desta empresa; depois use Comparar / atualizar DB.");
+            Action("Entrar e comparar", delegate { if (session == null) Login(); else UpdatePage(); });
             ApplyTheme();
         }
         private void UpdatePage()

@@ -305,10 +305,10 @@ namespace Zenvitor.SystemAdmin {
         /// (IDs 0) or company rows (IDs 101 to 104).
         /// </summary>
         static string Create(string directory, string name, bool shifted, bool autoId, bool template) {
-            var path = Path.Combine(directory, name + ".mdb"); dynamic catalog = Activator.CreateInstance(Type.GetTypeFromProgID("ADOX.Catalog", true));
+            var path = Path.Combine(directory, name + ".mdb"); dynamic catalog = Activator.CreateInstance(JetEngine.TypeFromProgID("ADOX.Catalog", true));
             // The catalog's connection is closed and the COM object released before the file is
             // reopened through OleDb.
-            try { catalog.Create("Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + path); catalog.ActiveConnection.Close(); } finally { Marshal.FinalReleaseComObject(catalog); }
+            try { catalog.Create("Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + path); catalog.ActiveConnection.Close(); } finally { JetEngine.Release(catalog); }
             using (var c = AdminService.Open(path, "", true)) {
                 Action<string> make = text => { using (var command = new OleDbCommand(text, c)) command.ExecuteNonQuery(); };
                 make("CREATE TABLE UTILIZADOR_PERFIL (ID LONG,NOME TEXT(50))");

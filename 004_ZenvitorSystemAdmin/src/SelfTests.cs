@@ -145,7 +145,7 @@ internal static class SelfTests {
         var path = Path.Combine(directory, "synthetic-company.mdb");
         if (File.Exists(path)) throw new IOException("A base sintética já existe.");
         // ADOX creates an empty Jet MDB file; with late binding no interop assembly is needed.
-        dynamic dynamicCatalog = Activator.CreateInstance(Type.GetTypeFromProgID("ADOX.Catalog", true))!;
+        dynamic dynamicCatalog = Activator.CreateInstance(JetEngine.TypeFromProgID("ADOX.Catalog", true))!;
         object? dynamicConnection = null;
         try {
             dynamicCatalog.Create("Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + path);
@@ -154,8 +154,8 @@ internal static class SelfTests {
         finally {
             // Both COM objects are released so the new MDB file is not left locked when OleDb
             // opens it.
-            if (dynamicConnection != null) Marshal.FinalReleaseComObject(dynamicConnection);
-            Marshal.FinalReleaseComObject(dynamicCatalog);
+            if (dynamicConnection != null) JetEngine.Release(dynamicConnection);
+            JetEngine.Release(dynamicCatalog);
         }
         using (var connection = AdminService.Open(path, "", true)) {
             Execute(connection, "CREATE TABLE UTILIZADOR_PERFIL (ID LONG PRIMARY KEY,NOME TEXT(50))");

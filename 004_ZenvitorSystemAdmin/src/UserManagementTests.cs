@@ -88,7 +88,7 @@ namespace Zenvitor.SystemAdmin
             // The empty .mdb file is created through the DAO engine by late-bound COM and is then
             // reopened through OLE DB for the schema; passing true makes an unregistered ProgID
             // throw instead of returning null.
-            var type = Type.GetTypeFromProgID("DAO.DBEngine.36", true);
+            var type = JetEngine.TypeFromProgID("DAO.DBEngine.36", true);
             var engine = Activator.CreateInstance(type);
             object created = null;
             try
@@ -105,8 +105,8 @@ namespace Zenvitor.SystemAdmin
             {
                 // Releasing both COM objects in finally keeps the engine from holding the file
                 // even when creation fails.
-                if (created != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(created);
-                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(engine);
+                if (created != null) JetEngine.Release(created);
+                JetEngine.Release(engine);
             }
             // Creates only the tables and columns the user service touches, with one lookup row
             // where needed: profile -7, warehouse 1 at level 0, till 1 and account 1.

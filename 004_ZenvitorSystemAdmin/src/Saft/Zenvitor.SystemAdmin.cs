@@ -100,7 +100,7 @@ namespace Zenvitor.SystemAdmin.Saft
                 var dt=Find(types,I(r,"TIPO_ID"),"Tipo de documento");var sec=Rules.Classify(S(dt,"SAFTSourceDocuments"),S(dt,"SAFTInvoiceType"));
                 // Purchase invoices are included only in mode "Q"; other modes count them as out
                 // of scope.
-                if(sec==Section.None || (sec==Section.PurchaseInvoices && options.Mode!="Q")){noScope++;continue;}
+                if(sec==Section.Excluded || (sec==Section.PurchaseInvoices && options.Mode!="Q")){noScope++;continue;}
                 // Documents whose number is not a positive integer are counted and skipped instead
                 // of failing the load.
                 long no;if(!long.TryParse(S(r,"NUMERO"),out no) || no<=0){noNumber++;continue;}
