@@ -51,12 +51,12 @@ namespace Zenvitor.SystemAdmin
             var tests = new List<KeyValuePair<string, Action>>
             {
                 new KeyValuePair<string, Action>("SelfTests", () => SelfTests.Run(fresh("self"), catalogModel, approved ? companyModel : null)),
-                new KeyValuePair<string, Action>("Saft.Tests", () => Saft.Tests.Run(fresh("saft"))),
                 new KeyValuePair<string, Action>("AdminWorkflowTests", () => AdminWorkflowTests.Run(Path.Combine(scratch, "workflow"))),
                 new KeyValuePair<string, Action>("NavigatorUpdateTests", () => NavigatorUpdateTests.Run(Path.Combine(scratch, "navigator"), null)),
                 new KeyValuePair<string, Action>("UserManagementTests", () => UserManagementTests.Run(fresh("users"), companyModel)),
                 new KeyValuePair<string, Action>("PermissionTests", () => PermissionTests.Run(fresh("permissions"), companyModel)),
                 new KeyValuePair<string, Action>("CatalogTests", () => CatalogTests.Run(fresh("catalog"), catalogModel, companyModel)),
+                new KeyValuePair<string, Action>("Saft.Tests", () => Saft.Tests.Run(fresh("saft"))),
             };
             if (approved)
             {

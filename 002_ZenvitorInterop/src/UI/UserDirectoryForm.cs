@@ -34,6 +34,11 @@ namespace Zenvitor.Interop.UI
         internal const int ActionUnblock = 5;
 
         /// <summary>
+        /// Display DPI read through Graphics, since Mono's Control has no DeviceDpi.
+        /// </summary>
+        private int ScreenDpi { get { using (Graphics g = CreateGraphics()) return (int)Math.Round(g.DpiX); } }
+
+        /// <summary>
         /// Parsed once in the constructor and never changed afterwards; filtering only decides
         /// which of these entries get list items.
         /// </summary>
@@ -339,7 +344,7 @@ namespace Zenvitor.Interop.UI
             // A list with no client area yet, such as one that is not laid out or is minimized,
             // keeps its current widths.
             if (clientWidth <= 0) return;
-            int dpiFactor = DeviceDpi, fixedWidth = (102 + 6) * dpiFactor / 96, scrollbarSafety = 0;
+            int dpiFactor = ScreenDpi, fixedWidth = (102 + 6) * dpiFactor / 96, scrollbarSafety = 0;
             int levelW = (96 + scrollbarSafety) * dpiFactor / 96;
             int platformW = (82 + scrollbarSafety) * dpiFactor / 96;
             // Math.Max keeps the shared width positive when the list is narrower than the fixed
