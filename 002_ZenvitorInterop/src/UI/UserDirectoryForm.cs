@@ -118,7 +118,7 @@ namespace Zenvitor.Interop.UI
             themeButton = NewButton(string.Empty, false);
             themeButton.Location = new Point(948, 26);
             themeButton.Size = new Size(138, 38);
-            themeButton.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+            themeButton.Anchor = AnchorStyles.Top | AnchorStyles.Left; // placed by headerPanel.Layout below
             themeButton.Click += delegate { ToggleTheme(); };
             headerPanel.Controls.AddRange(new Control[] { titleLabel, companyLabel, themeButton });
 
