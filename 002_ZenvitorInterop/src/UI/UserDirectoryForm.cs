@@ -138,7 +138,7 @@ namespace Zenvitor.Interop.UI
             newButton = NewButton("+  Novo utilizador", true);
             newButton.Location = new Point(832, 24);
             newButton.Size = new Size(190, 40);
-            newButton.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+            newButton.Anchor = AnchorStyles.Top | AnchorStyles.Left; // placed by toolbarPanel.Layout below
             newButton.Enabled = canCreate;
             newButton.Click += delegate { CreateUser(); };
             toolbarPanel.Controls.AddRange(new Control[] { searchLabel, searchText, statusFilter, platformFilter, newButton });
@@ -234,7 +234,7 @@ namespace Zenvitor.Interop.UI
             closeButton = NewButton("Fechar", false);
             closeButton.Location = new Point(950, 11);
             closeButton.Size = new Size(136, 38);
-            closeButton.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+            closeButton.Anchor = AnchorStyles.Top | AnchorStyles.Left; // placed by footerPanel.Layout below
             closeButton.DialogResult = DialogResult.Cancel;
             footerPanel.Controls.AddRange(new Control[] { countLabel, closeButton });
 
