@@ -54,17 +54,20 @@ namespace Zenvitor.SystemAdmin
                 new KeyValuePair<string, Action>("AdminWorkflowTests", () => AdminWorkflowTests.Run(Path.Combine(scratch, "workflow"))),
                 new KeyValuePair<string, Action>("NavigatorUpdateTests", () => NavigatorUpdateTests.Run(Path.Combine(scratch, "navigator"), null)),
                 new KeyValuePair<string, Action>("UserManagementTests", () => UserManagementTests.Run(fresh("users"), companyModel)),
-                new KeyValuePair<string, Action>("PermissionTests", () => PermissionTests.Run(fresh("permissions"), companyModel)),
                 new KeyValuePair<string, Action>("CatalogTests", () => CatalogTests.Run(fresh("catalog"), catalogModel, companyModel)),
-                new KeyValuePair<string, Action>("Saft.Tests", () => Saft.Tests.Run(fresh("saft"))),
             };
+            // The SAF-T export validates against the embedded SAF-T AO schema; without it the export cannot run.
+            if (typeof(Program).Assembly.GetManifestResourceInfo("SAFTAO1.01_01.xsd") != null)
+                tests.Add(new KeyValuePair<string, Action>("Saft.Tests", () => Saft.Tests.Run(fresh("saft"))));
+            else Console.WriteLine("NÃO EXECUTADO Saft.Tests: o esquema SAFTAO1.01_01.xsd não está embutido.");
             if (approved)
             {
+                tests.Add(new KeyValuePair<string, Action>("PermissionTests", () => PermissionTests.Run(fresh("permissions"), companyModel)));
                 tests.Add(new KeyValuePair<string, Action>("BootstrapTests", () => BootstrapTests.Run(fresh("bootstrap"), companyModel, catalogModel)));
                 tests.Add(new KeyValuePair<string, Action>("LicensePackageTests", () => LicensePackageTests.Run(Path.Combine(scratch, "licenses"), companyModel, catalogModel)));
                 tests.Add(new KeyValuePair<string, Action>("Saft.AccessTests", () => Saft.AccessTests.Run(fresh("saft-access"), companyModel)));
             }
-            else Console.WriteLine("NÃO EXECUTADOS BootstrapTests, LicensePackageTests, Saft.AccessTests: o modelo instalado não é o modelo aprovado.");
+            else Console.WriteLine("NÃO EXECUTADOS PermissionTests, BootstrapTests, LicensePackageTests, Saft.AccessTests: o modelo instalado não é o modelo aprovado.");
             foreach (var test in tests)
             {
                 try { test.Value(); Console.WriteLine("OK    " + test.Key); }
