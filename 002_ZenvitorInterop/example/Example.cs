@@ -1,9 +1,15 @@
 /*
- * Example: the ERP's session context handed to the COM module launcher, which opens its user
- * directory as the ERP does. The dialog is closed by a timer after it appears, so the run ends by
- * itself; it prints the action the directory returned (0 = closed).
+ * Example: the ERP's session context handed to the COM module launcher, which opens its document
+ * editor on a company database copied from the shipped model (Modelos/Inicializacao beside the
+ * program), with one warehouse, customer and priced article added as the ERP would have them. A
+ * timer closes the editor after it appears, so the run ends by itself; it prints what the editor
+ * loaded and the action it returned (0 = closed, nothing saved), and exits with 1 when the editor
+ * listed nothing.
  */
 using System;
+using System.Data.OleDb;
+using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Zenvitor.Interop;
 using Zenvitor.Interop.Contracts;
@@ -11,18 +17,53 @@ using Zenvitor.Interop.Contracts;
 internal static class Example
 {
     [STAThread]
-    private static void Main()
+    private static int Main()
     {
-        var context = new ZenvitorSessionContext { EmpresaId = 1, EmpresaNome = "Empresa exemplo", UtilizadorId = 1, UtilizadorNome = "ADMIN", Theme = "dark" };
+        string database = Path.Combine(Path.GetTempPath(), "zenvitor-exemplo-" + Guid.NewGuid().ToString("N") + ".mdb");
+        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Modelos", "Inicializacao", "zenvitordb_nova_empresa.mdb"), database);
+        var context = new ZenvitorSessionContext { EmpresaId = 1, EmpresaNome = "Empresa exemplo", UtilizadorId = 1, UtilizadorNome = "ADMIN", Theme = "dark", ConnectionString = "Data Source=" + database };
+        using (var connection = new OleDbConnection(context.ConnectionString))
+        {
+            connection.Open();
+            foreach (string sql in new[] {
+                "INSERT INTO Armazens (ID, Empresa, Armazem, NivelAutorizacao) VALUES (1, 'Empresa exemplo', 'Central', 0)",
+                "INSERT INTO Clientes (Nome, NIF, M_Telefone) VALUES ('Cliente exemplo', '5000000001', '923000000')",
+                "INSERT INTO PRODUTOS (CODIGO, NOME, IMPOSTO_ID, MOVIMENTA_STOCK) VALUES ('A001', 'Artigo exemplo', 1, True)",
+                "INSERT INTO PRODUTOS_PRECOS (P_CODIGO, SUB_UNIDADE_ID, PVP) VALUES ('A001', 1, 1500)" })
+                using (var command = new OleDbCommand(sql, connection)) command.ExecuteNonQuery();
+        }
         var launcher = new ModuleLauncher();
         Console.WriteLine(launcher.GetVersion() + " ping=" + launcher.Ping());
         launcher.SetUserInterfaceTheme(context.Theme);
-        // id|name|login|profile id|profile|level|blocked|POS|e-mail|phone|warehouse|can change access
-        string users = "1|Administrador|ADMIN|-2|Administrador|3|0|1|admin@example.invalid||1|0\n2|Operador de caixa|CAIXA1|5|Caixa|1|0|1|||1|1";
+        int lists = 0;
         var timer = new Timer { Interval = 1500 };
-        timer.Tick += delegate { timer.Stop(); foreach (Form form in Application.OpenForms) { Console.WriteLine("Aberto: " + form.Text); form.Close(); break; } };
+        timer.Tick += delegate
+        {
+            // The last open form is the topmost: the editor, or a message box in front of it.
+            Form form = Application.OpenForms.Cast<Form>().LastOrDefault();
+            if (form == null) return;
+            Console.WriteLine("Aberto: " + form.Text);
+            foreach (ComboBox combo in Controls(form).OfType<ComboBox>().Where(c => c.Items.Count > 0))
+            {
+                lists++;
+                Console.WriteLine("  lista: " + string.Join(", ", combo.Items.Cast<object>().Select(combo.GetItemText)));
+            }
+            form.Close();
+        };
         timer.Start();
-        int action = launcher.ShowUserDirectory(context.EmpresaNome, users, true, true, true);
-        Console.WriteLine("Diretório de utilizadores fechado; ação=" + action + ", utilizador=" + launcher.GetUserDirectorySelectedUserId() + ", tema=" + launcher.GetUserInterfaceTheme());
+        int action = launcher.ShowDocumentEditor(context.EmpresaNome, context.ConnectionString, context.UtilizadorId, 3, 1, DateTime.Today.ToString("yyyy-MM-dd"));
+        timer.Stop();
+        Console.WriteLine("Editor de documentos fechado; ação=" + action + ", documento=" + launcher.GetDocumentEditorSavedDocumentId() + ", tema=" + launcher.GetUserInterfaceTheme());
+        File.Delete(database);
+        return lists > 0 ? 0 : 1;
+    }
+
+    private static System.Collections.Generic.IEnumerable<Control> Controls(Control parent)
+    {
+        foreach (Control child in parent.Controls)
+        {
+            yield return child;
+            foreach (Control grandchild in Controls(child)) yield return grandchild;
+        }
     }
 }

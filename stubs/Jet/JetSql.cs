@@ -57,6 +57,12 @@ namespace System.Data.OleDb
                     i = j;
                 }
                 else if (c == '?') { flush(); output.Append("@p").Append(index++); }
+                else if (string.Compare(sql, i, "@@IDENTITY", 0, 10, StringComparison.OrdinalIgnoreCase) == 0)
+                {
+                    flush();
+                    output.Append("last_insert_rowid()");
+                    i += 9;
+                }
                 else if (c == '@' && i + 1 < sql.Length && (char.IsLetter(sql[i + 1]) || sql[i + 1] == '_'))
                 {
                     flush();
