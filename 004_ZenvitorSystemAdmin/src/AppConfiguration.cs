@@ -14,6 +14,8 @@ namespace Zenvitor.SystemAdmin
         public string Companies { get; set; } = "ZenvitorEmpresas";
         /// <summary>Base address of the licence pairing portal.</summary>
         public string LicenseServer { get; set; } = "http://localhost:5087/";
+        /// <summary>Base address of the product update catalog and installers.</summary>
+        public string ProductUpdates { get; set; } = "http://localhost:5088/downloads/produtos/";
 
         public static AppConfiguration Read()
         {

@@ -48,7 +48,7 @@ namespace Zenvitor.SystemAdmin
 
     static class BusinessTemplateService
     {
-        const string FolderName = @"Templates\Inicializacao";
+        static readonly string FolderName = Path.Combine("Templates", "Inicializacao");
 
         internal static string EditableDirectory(string appRoot)
         {

@@ -39,6 +39,7 @@ namespace Zenvitor.SystemAdmin
         private bool startupInitialized;
         private DateTime nextLoginUtc;
         private int failedLogins;
+        private bool compareAfterLogin;
         private string menuGroup = "INÍCIO";
 
         internal MainForm(string appRoot, string modelPath, string source, bool isDark)
@@ -413,6 +414,8 @@ namespace Zenvitor.SystemAdmin
         }
         private void Login()
         {
+            // Set by the review page, so that its login goes straight on to the comparison.
+            bool compare = compareAfterLogin; compareAfterLogin = false;
             // Throttle for the password path. After 5 failed background logins in a row, further
             // attempts are refused for 30 seconds and the counter starts again from zero.
             if (DateTime.UtcNow < nextLoginUtc) { Error(new InvalidOperationException("Aguarde 30 segundos antes de voltar a tentar.")); return; }
@@ -448,7 +451,8 @@ namespace Zenvitor.SystemAdmin
                             initialSetupMode = false;
                             login.Text = "Terminar sessão";
                             context.Text = company.Name + " | Conta: " + session.UserName + " | " + company.Database;
-                            ShowHome();
+                            if (!compare) ShowHome();
+                            else { UpdatePage(); BeginInvoke(new System.Action(() => actions.Controls.OfType<Button>().First().PerformClick())); }
                         }
                         catch { if (++failedLogins >= 5) { nextLoginUtc = DateTime.UtcNow.AddSeconds(30); failedLogins = 0; } throw; }
                         finally { password = null; dbPassword = null; }
@@ -628,7 +632,7 @@ namespace Zenvitor.SystemAdmin
         private void ReviewPage(DatabaseReviewRequest review)
         {
             Page("Comparar e atualizar a base", "O ERP detetou diferenças na base " + review.Database + ".\r\nEntre com uma conta de administrador desta empresa; depois use Comparar / atualizar DB.");
-            Action("Entrar e comparar", delegate { if (session == null) Login(); else UpdatePage(); });
+            Action("Entrar e comparar", delegate { if (session == null) { compareAfterLogin = true; Login(); } else UpdatePage(); });
             ApplyTheme();
         }
         private void UpdatePage()

@@ -23,7 +23,7 @@ namespace Zenvitor.SystemAdmin
  internal const string Pharmacy = "zenvitor-pos-farmacia";
  internal const string Admin = "zenvitor-administrador";
  internal const string Sync = "zenvitor-erp-web-sync";
- private const string BaseUrl = "https://updates.example/downloads/produtos/";
+ private static string BaseUrl => AppConfiguration.Read().ProductUpdates;
  private const string AdminExe = "Zenvitor.SystemAdmin.exe";
  private const string KdsExe = @"KDS\Zenvitor KDS.exe";
  private const string MiniExe = "Zenvitor POS Mini.exe";
