@@ -50,11 +50,12 @@ namespace Zenvitor.SystemAdmin
             Func<string, string> fresh = name => { string d = Path.Combine(scratch, name); Directory.CreateDirectory(d); return d; };
             var tests = new List<KeyValuePair<string, Action>>
             {
-                new KeyValuePair<string, Action>("SelfTests", () => SelfTests.Run(fresh("self"), catalogModel, approved ? companyModel : null)),
+                new KeyValuePair<string, Action>("SelfTests", () => SelfTests.Run(fresh("self"), catalogModel, companyModel)),
                 new KeyValuePair<string, Action>("AdminWorkflowTests", () => AdminWorkflowTests.Run(Path.Combine(scratch, "workflow"))),
                 new KeyValuePair<string, Action>("NavigatorUpdateTests", () => NavigatorUpdateTests.Run(Path.Combine(scratch, "navigator"), null)),
                 new KeyValuePair<string, Action>("UserManagementTests", () => UserManagementTests.Run(fresh("users"), companyModel)),
                 new KeyValuePair<string, Action>("CatalogTests", () => CatalogTests.Run(fresh("catalog"), catalogModel, companyModel)),
+                new KeyValuePair<string, Action>("PermissionTests", () => PermissionTests.Run(fresh("permissions"), CompanyFromModel(companyModel, fresh("permissions-company")))),
             };
             // The SAF-T export validates against the embedded SAF-T AO schema; without it the export cannot run.
             if (typeof(Program).Assembly.GetManifestResourceInfo("SAFTAO1.01_01.xsd") != null)
@@ -62,12 +63,11 @@ namespace Zenvitor.SystemAdmin
             else Console.WriteLine("NÃO EXECUTADO Saft.Tests: o esquema SAFTAO1.01_01.xsd não está embutido.");
             if (approved)
             {
-                tests.Add(new KeyValuePair<string, Action>("PermissionTests", () => PermissionTests.Run(fresh("permissions"), companyModel)));
                 tests.Add(new KeyValuePair<string, Action>("BootstrapTests", () => BootstrapTests.Run(fresh("bootstrap"), companyModel, catalogModel)));
                 tests.Add(new KeyValuePair<string, Action>("LicensePackageTests", () => LicensePackageTests.Run(Path.Combine(scratch, "licenses"), companyModel, catalogModel)));
                 tests.Add(new KeyValuePair<string, Action>("Saft.AccessTests", () => Saft.AccessTests.Run(fresh("saft-access"), companyModel)));
             }
-            else Console.WriteLine("NÃO EXECUTADOS PermissionTests, BootstrapTests, LicensePackageTests, Saft.AccessTests: o modelo instalado não é o modelo aprovado.");
+            else Console.WriteLine("NÃO EXECUTADOS BootstrapTests, LicensePackageTests, Saft.AccessTests: o modelo instalado não é o modelo aprovado.");
             foreach (var test in tests)
             {
                 try { test.Value(); Console.WriteLine("OK    " + test.Key); }
@@ -75,6 +75,23 @@ namespace Zenvitor.SystemAdmin
             }
             Console.WriteLine(tests.Count + " passed, 0 failed");
             return 0;
+        }
+
+        /// <summary>
+        /// A company database made from the model, holding its first administrator (ID 1, profile
+        /// -2) as every company in use does; PermissionTests reads its users.
+        /// </summary>
+        private static string CompanyFromModel(string model, string directory)
+        {
+            string path = Path.Combine(directory, "empresa.mdb");
+            File.Copy(model, path, false);
+            using (var connection = AdminService.Open(path, "", true))
+            using (var insert = new System.Data.OleDb.OleDbCommand("INSERT INTO UTILIZADOR (ID,NOME,LOGIN_NOME,LOGIN_PASS,LOGIN_TIPO,NIVEL_ID,OPTACESSO,PERFIL,SUBUNIDADE_ID) VALUES (1,'Administrador','ADMIN',?,0,3,2,-2,1)", connection))
+            {
+                insert.Parameters.AddWithValue("hash", AdminService.LegacyHash(Guid.NewGuid().ToString("N")));
+                insert.ExecuteNonQuery();
+            }
+            return path;
         }
     }
 }
