@@ -452,7 +452,7 @@ namespace Zenvitor.SystemAdmin
                             login.Text = "Terminar sessão";
                             context.Text = company.Name + " | Conta: " + session.UserName + " | " + company.Database;
                             if (!compare) ShowHome();
-                            else { UpdatePage(); BeginInvoke(new System.Action(() => actions.Controls.OfType<Button>().First().PerformClick())); }
+                            else { UpdatePage(); BeginInvoke(new System.Action(CompareWithModel)); }
                         }
                         catch { if (++failedLogins >= 5) { nextLoginUtc = DateTime.UtcNow.AddSeconds(30); failedLogins = 0; } throw; }
                         finally { password = null; dbPassword = null; }
@@ -635,14 +635,15 @@ namespace Zenvitor.SystemAdmin
             Action("Entrar e comparar", delegate { if (session == null) { compareAfterLogin = true; Login(); } else UpdatePage(); });
             ApplyTheme();
         }
+        private void CompareWithModel()
+        {
+            AdminSession active = session;
+            Run(async delegate { grid.DataSource = await Task.Run(() => { AdminService.Require(active); return new DbUpdater.DatabaseService(model).Compare(active.Company.Database, active.DatabasePassword); }); ApplyTheme(); });
+        }
         private void UpdatePage()
         {
             Page("Comparar e atualizar a base", "Reutiliza o motor Zenvitor.DbUpdater e o modelo validado. Aplica apenas as migrações aprovadas; diferenças adicionais exigem revisão.\r\nAntes de qualquer alteração, o Administrador configura automaticamente o Jet x86 MaxLocksPerFile para 200000; esta ação exige executar o Administrador como Windows Administrator. A atualização usa cópia de segurança, acesso exclusivo e transação.");
-            Action("Comparar", delegate
-            {
-                AdminSession active = session;
-                Run(async delegate { grid.DataSource = await Task.Run(() => { AdminService.Require(active); return new DbUpdater.DatabaseService(model).Compare(active.Company.Database, active.DatabasePassword); }); ApplyTheme(); });
-            });
+            Action("Comparar", CompareWithModel);
             Action("Aplicar aprovadas", delegate
             {
                 AdminService.Require(session);
