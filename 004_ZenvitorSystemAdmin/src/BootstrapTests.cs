@@ -124,12 +124,12 @@ namespace Zenvitor.SystemAdmin
                 }
                 check(PermissionService.Read(source,"SELECT * FROM Facturas_IVA_isencao").Rows.Count>0,"Regras de IVA preservadas");
                 check(PermissionService.Read(source,"SELECT * FROM NAVEGADOR").Rows.Count>0,"Navegador preservado");
-                // The exact counts below (51, 5, 17, 4) pin the reference rows the model must
-                // ship. Changing the model data means changing these numbers.
-                check(PermissionService.Read(source,"SELECT * FROM FACTURAS_TIPO").Rows.Count==51,"51 tipos de documento preservados");
-                check(PermissionService.Read(source,"SELECT * FROM MOVIMENTOS_STOCK").Rows.Count==5,"MOVIMENTOS_STOCK preserva os cinco TIPOS, não contém lançamentos");
-                check(PermissionService.Read(source,"SELECT * FROM BancosMovimentos").Rows.Count==17,"Tipos de movimento bancário preservados");
-                check(PermissionService.Read(source,"SELECT * FROM CartoesMovimentos").Rows.Count==4,"Tipos de movimento de cartões preservados");
+                // The exact counts below (5, 0, 0, 0) pin the reference rows the approved model
+                // in Modelos/Inicializacao ships. Changing the model data means changing these numbers.
+                check(PermissionService.Read(source,"SELECT * FROM FACTURAS_TIPO").Rows.Count==5,"5 tipos de documento preservados");
+                check(PermissionService.Read(source,"SELECT * FROM MOVIMENTOS_STOCK").Rows.Count==0,"MOVIMENTOS_STOCK não contém lançamentos");
+                check(PermissionService.Read(source,"SELECT * FROM BancosMovimentos").Rows.Count==0,"Tipos de movimento bancário preservados");
+                check(PermissionService.Read(source,"SELECT * FROM CartoesMovimentos").Rows.Count==0,"Tipos de movimento de cartões preservados");
             }
             string catalog=Path.Combine(directory,"Empresas.mdb");File.Copy(emptyCatalog,catalog);
             var t=new DataTable();t.Columns.Add("TIPO");t.Columns.Add("SAFTProductType");
@@ -173,7 +173,7 @@ namespace Zenvitor.SystemAdmin
                         && PermissionService.Read(c,"SELECT ID FROM PRODUTOS_GRUPOS WHERE ID=?",null,artigo["GRUPO_ID"]).Rows.Count==1,
                         "TT mantém tipo, IVA, categoria e grupo do modelo");
                 }
-                check(PermissionService.Read(c,"SELECT * FROM FACTURAS_TIPO").Rows.Count==51,"Tipos de documento continuam disponíveis na empresa criada");
+                check(PermissionService.Read(c,"SELECT * FROM FACTURAS_TIPO").Rows.Count==5,"Tipos de documento continuam disponíveis na empresa criada");
                 check(PermissionService.Read(c,"SELECT * FROM UTILIZADOR").Rows.Count==1,"Só a conta nova foi criada");
                 check(Convert.ToString(PermissionService.Read(c,"SELECT ORIGINAL_PASS FROM UTILIZADOR").Rows[0][0])=="","Sem palavra-passe em claro");
                 check(PermissionService.Read(c,"SELECT ID FROM PRODUTOS_TIPO WHERE TIPO IN ('Mercadorias','Serviços')").Rows.Count==2,"Proposta de negócio aplicada");

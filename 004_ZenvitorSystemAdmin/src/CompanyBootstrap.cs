@@ -10,7 +10,7 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 namespace Zenvitor.SystemAdmin {
  internal static class CompanyBootstrap {
-  const string CurrentCleanHash="BA7B446747BD5598407DD3AE6BE8148B6D5FE42645C088B61E9C97D793C8E0DB";
+  const string CurrentCleanHash="72CB05727054394106261C094ED35A43C027E7F81FDF82AC9D4A6997E11F8FA1";
   const string PreviousCleanHash="BBB04B35CED04B881632A1F6A249A005C7529442CDE4C80A8D1F428ED1DEC26C";
   internal static readonly HashSet<string> ReferenceTables=new HashSet<string>("Bancos,Cambios,Cargos,CentrosCustoTipo,CID_CAPITULOS,CID_CATEGORIAS,CID_GRUPOS,CID_SUBCATEGORIAS,CLIENTES_GRUPOS,CLIENTES_TIPO,CLIENTES_TITULO,ClientesHistoricoTipo,Conta_Tipos,CONTAS_GRUPOS,CONTAS_MOVIMENTOS_TIPO,CONTAS_TIPO,CONTINENTES,CORES,COUNTRIES,Diarios,DIAS_DA_SEMANA,DIAS_MESES,DOCUMENTOS,ESPECIALIDADES,ESTADO_CIVIL,facturas_itens_pedidos_motivos,Facturas_IVA_isencao,FACTURAS_TIPO,FINANCEIRO_ESTADO,FINANCEIRO_TIPO,Formulas,GCRelatorios,GCRelatoriosCampos,Habilitacoes,HTDespesasTipo,HTQuartosEstado,HtQuartosTipo,HTRelatorios,HTRelatoriosCampos,HTReservasEstado,HTTiposCama,IMOVEL_FUNCAO,IMOVEL_TIPO,IMPOSTOS,LAB_ANALISES_ESTADO,LivroRegistosEstados,LivroRegistosPrioridades,LOCALIDADES,MEDIDAS_TIPO,MOEDAS,Moedas_Notas,NAVEGADOR,NAVEGADOR_PERMISSOES,OrigemCodigoBarras,PAGAMENTOS_MODO,PAGAMENTOS_TIPO,PAISES,PORTS,PRODUTOS_COMPONENTES_ESTADOS,PRODUTOS_TIPO,PROFISSOES,PROJECTOS_ESTADOS,PROJECTOS_TIPO,PROVINCIAS,RECIBOS_TIPO,RELATORIOS,RELATORIOS_TIPO,RH_MOTIVOSFIMCONTRATO,RH_RUBRICAS,rhCategorias,rhCategoriasGrupos,rhContratos,rhFeriados,rhFuncoes,SEXOS,SOFTWARE,tabelas,TABELAS_TIPO,Tamanhos,TAXAS_IRT,UTILIZADOR_PERFIL,UTILIZADOR_TIPO,VEICULOS_CAIXA,VEICULOS_COMBUSTIVEL,VEICULOS_ESTADOS,VEICULOS_MARCAS,VEICULOS_TIPO".Split(','),StringComparer.OrdinalIgnoreCase);
   internal static readonly Dictionary<int,string> ModuleCodes=new Dictionary<int,string>{{10,"GC"},{11,"G"},{12,"Q"},{13,"P"},{20,"GRH"},{30,"GH"},{40,"GB"},{50,"INS"},{101,"V"},{102,"C"},{103,"T"},{201,"RH"},{301,"H"},{900,"SMS"},{901,"SMG"},{902,"MOB"},{903,"WS"},{904,"CMP"}};
@@ -174,6 +174,8 @@ namespace Zenvitor.SystemAdmin {
   }
   internal static string Create(string model,BootstrapOptions o,AdminSession session){
    CheckModel(model);BootstrapLicense license=License(o.LicenseFile);var catalog=CatalogPath(o.Catalog);
+   // LicenseFiles adds the company's other licences; LicenseFile stays first and gives the identity.
+   var licenseFiles=new[]{o.LicenseFile}.Concat(o.LicenseFiles??new string[0]).Select(Path.GetFullPath).Distinct(StringComparer.OrdinalIgnoreCase).ToList();var licenses=licenseFiles.Select(f=>f==licenseFiles[0]?license:License(f)).ToList();
    // Audit failures are swallowed so that logging cannot stop creation.
    string destination=Path.GetFullPath(o.Destination);Action<string> checkpoint=step=>{try{AdminService.Audit(session,"empresa-criacao",step+"; destino="+destination+"; nif="+license.TaxId);}catch{}};
    if(!destination.EndsWith(".mdb",StringComparison.OrdinalIgnoreCase)||File.Exists(destination)||!Directory.Exists(Path.GetDirectoryName(destination)))throw new InvalidOperationException("Escolha um novo ficheiro MDB numa pasta existente. Nunca se substituem empresas.");
@@ -220,15 +222,15 @@ namespace Zenvitor.SystemAdmin {
       Insert(n,tx,"UTILIZADOR",new Dictionary<string,object>{{"ID",1},{"NOME",o.UserName},{"LOGIN_NOME",o.Login.ToUpperInvariant()},{"LOGIN_PASS",AdminService.LegacyHash(o.Password)},{"ORIGINAL_PASS",""},{"LOGIN_TIPO",0},{"NIVEL_ID",3},{"OPTACESSO",2},{"PERFIL",profile},{"SUBUNIDADE_ID",1},{"MOEDA_CODIGO",o.Currency},{"UtilizaPOS",false},{"LOGON",false}});
       WarehousePermissionService.EnsureAtLeastOne(n,tx,profile,1,3,true);
       // Every licence header column is copied into POSTOS_LIC, with timestamps added.
-      var postValues=license.Header.Columns.Cast<DataColumn>().ToDictionary(x=>x.ColumnName,x=>license.Header.Rows[0][x]);postValues["Created_at"]=postValues["Updated_at"]=DateTime.Now;
+      int moduleRow=0;foreach(var held in licenses){var postValues=held.Header.Columns.Cast<DataColumn>().ToDictionary(x=>x.ColumnName,x=>held.Header.Rows[0][x]);postValues["Created_at"]=postValues["Updated_at"]=DateTime.Now;
       // Module rows are numbered from 1. An id without a known code uses its number as text.
-      Insert(n,tx,"POSTOS_LIC",postValues);int moduleRow=0;foreach(var m in license.Modules){string module;int moduleId=m.Item1;if(!ModuleCodes.TryGetValue(m.Item1,out module))module=moduleId.ToString(CultureInfo.InvariantCulture);Insert(n,tx,"POSTOS_LIC_MODULOS",new Dictionary<string,object>{{"id",++moduleRow},{"hash",postValues["hash"]},{"modulo_id",moduleId},{"modulo",module},{"descricao",module},{"hashModulo",m.Item2},{"tipo",0},{"LicenseStartDate",postValues["LicenseStartDate"]},{"LicenseEndDate",postValues["LicenseEndDate"]},{"Created_at",DateTime.Now},{"Updated_at",DateTime.Now}});}
+      Insert(n,tx,"POSTOS_LIC",postValues);foreach(var m in held.Modules){string module;int moduleId=m.Item1;if(!ModuleCodes.TryGetValue(m.Item1,out module))module=moduleId.ToString(CultureInfo.InvariantCulture);Insert(n,tx,"POSTOS_LIC_MODULOS",new Dictionary<string,object>{{"id",++moduleRow},{"hash",postValues["hash"]},{"modulo_id",moduleId},{"modulo",module},{"descricao",module},{"hashModulo",m.Item2},{"tipo",0},{"LicenseStartDate",postValues["LicenseStartDate"]},{"LicenseEndDate",postValues["LicenseEndDate"]},{"Created_at",DateTime.Now},{"Updated_at",DateTime.Now}});}}
       ConfigureBusiness(n,tx,o);
       string profileNote=o.NewProfileName==null?"":"; perfil="+profile+" copiado de "+o.ProfileId;
       Insert(n,tx,"UTILIZADOR_HISTORICO",new Dictionary<string,object>{{"USER_ID",1},{"DATA",DateTime.Now},{"ACCAO","Inicialização"},{"DESCRICAO","Admin: nova empresa; modelo="+o.Business+"; nome/NIF da licença; sem postos ativados"+profileNote},{"PC",Environment.MachineName}});tx.Commit();}
-    // The licence file is hashed again; a change since License() read it aborts before anything
+    // The licence files are hashed again; a change since License() read one aborts before anything
     // reaches the catalogue.
-    if(Zenvitor.DbUpdater.DatabaseService.HashFile(o.LicenseFile)!=license.FileHash)throw new InvalidOperationException("A licença mudou durante a criação.");
+    if(licenseFiles.Where((f,i)=>Zenvitor.DbUpdater.DatabaseService.HashFile(f)!=licenses[i].FileHash).Any())throw new InvalidOperationException("A licença mudou durante a criação.");
     // The catalogue ID is the maximum plus 1, or 1 for an empty table.
     using(var tx=c.BeginTransaction()){object max=PermissionService.Read(c,"SELECT MAX(ID) FROM Empresas",tx).Rows[0][0];int id=max==DBNull.Value?1:checked(Math.Max(0,Convert.ToInt32(max))+1);
       Insert(c,tx,"Empresas",new Dictionary<string,object>{{"ID",id},{"Empresa",license.Name},{"NIF",license.TaxId},{"BaseDadosCaminho",Path.GetDirectoryName(destination)},{"BaseDadosNome",Path.GetFileNameWithoutExtension(destination)}});

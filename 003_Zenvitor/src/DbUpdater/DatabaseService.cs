@@ -21,7 +21,7 @@ namespace Zenvitor.DbUpdater
     public sealed class DatabaseService
     {
         /// <summary>SHA-256 of the validated company model (the same pin as the company bootstrap).</summary>
-        private const string ApprovedModelHash = "BA7B446747BD5598407DD3AE6BE8148B6D5FE42645C088B61E9C97D793C8E0DB";
+        private const string ApprovedModelHash = "72CB05727054394106261C094ED35A43C027E7F81FDF82AC9D4A6997E11F8FA1";
         private const string ModelVersion = "20261015.01";
         private const int TextType = 130, LongType = 3, BooleanType = 11;
         private readonly string model;

@@ -1,8 +1,10 @@
 -- Company model: the tables and columns that SystemAdmin, DbUpdater and the Interop forms read and
--- write, in Jet types. The build turns this file into zenvitordb_nova_empresa.mdb (a SQLite file
--- that the Jet stand-in in stubs/Jet opens).
+-- write, in Jet types. It is the source of zenvitordb_nova_empresa.mdb beside it, the approved
+-- model (a SQLite file that the Jet stand-in in stubs/Jet opens), made once with
+-- `sqlite3 zenvitordb_nova_empresa.mdb < zenvitordb_nova_empresa.sql`; the build copies that file and
+-- the code pins its SHA-256. LOGIN_NOME compares without regard to case, as Jet text does.
 CREATE TABLE UTILIZADOR_PERFIL (ID LONG PRIMARY KEY, NOME TEXT(50), DESCRICAO TEXT(100));
-CREATE TABLE UTILIZADOR (ID LONG PRIMARY KEY, NOME TEXT(100), LOGIN_NOME TEXT(20), ORIGINAL_PASS TEXT(50), LOGIN_PASS TEXT(50), LOGIN_TIPO LONG, LOGON BIT, PERFIL LONG, NIVEL_ID LONG, OPTACESSO LONG, Telemovel TEXT(15), CodigoCartaoSUpervisor TEXT(50), Presente BIT, AbrirGaveta BIT, LimiteDescontos DOUBLE, UtilizaPOS BIT, SUBUNIDADE_ID LONG, CaixaTipoID LONG, TipoDocComissao LONG, EMail TEXT(100), EPass TEXT(100), emailServer TEXT(100), MOEDA_CODIGO TEXT(5));
+CREATE TABLE UTILIZADOR (ID LONG PRIMARY KEY, NOME TEXT(100), LOGIN_NOME TEXT(20) COLLATE NOCASE, ORIGINAL_PASS TEXT(50), LOGIN_PASS TEXT(50), LOGIN_TIPO LONG, LOGON BIT, PERFIL LONG, NIVEL_ID LONG, OPTACESSO LONG, Telemovel TEXT(15), CodigoCartaoSUpervisor TEXT(50), Presente BIT, AbrirGaveta BIT, LimiteDescontos DOUBLE, UtilizaPOS BIT, SUBUNIDADE_ID LONG, CaixaTipoID LONG, TipoDocComissao LONG, EMail TEXT(100), EPass TEXT(100), emailServer TEXT(100), MOEDA_CODIGO TEXT(5));
 CREATE TABLE UTILIZADOR_HISTORICO (ID INTEGER PRIMARY KEY, USER_ID LONG, [DATA] DATETIME, ACCAO TEXT(50), DESCRICAO TEXT(255), PC TEXT(100));
 CREATE TABLE NAVEGADOR_PERMISSOES (ID LONG PRIMARY KEY, UTILIZADOR_PERFIL LONG, CHAVE TEXT(255), MODULO TEXT(100), PERMITE BIT);
 CREATE TABLE SUB_UNIDADES (ID LONG PRIMARY KEY, UNIDADE_ID LONG, NOME TEXT(50), NIF TEXT(30), M_Morada TEXT(255), M_Telefone TEXT(50), M_Email TEXT(100), M_Provincia_ID LONG, M_Pais_ID TEXT(10), MOEDA_CODIGO TEXT(5), MOEDA_CODIGO_CV TEXT(5), NivelAutorizacao LONG, OrigemStock LONG, Filial TEXT(50));
@@ -20,7 +22,7 @@ CREATE TABLE EMPRESAS (ID LONG PRIMARY KEY, NOME TEXT(100), NIF TEXT(30), M_Mora
 CREATE TABLE UNIDADES (ID LONG PRIMARY KEY, NOME TEXT(100), NIF TEXT(30), M_Morada TEXT(255), M_Telefone TEXT(50), M_Email TEXT(100), M_Provincia_ID LONG, M_Pais_ID TEXT(10), MOEDA_CODIGO TEXT(5), RegimeImposto TEXT(5), IVAIsencaoID LONG);
 CREATE TABLE Armazens (ID LONG PRIMARY KEY, Empresa TEXT(50), Armazem TEXT(50), NivelAutorizacao LONG);
 CREATE TABLE MOEDAS (CODIGO TEXT(5) PRIMARY KEY, MOEDA TEXT(50), CambioCompra DOUBLE, CambioVenda DOUBLE, CambioInterno DOUBLE, CambioMedio DOUBLE, [DATA] DATETIME, AlteradoPor TEXT(50));
-INSERT INTO MOEDAS (CODIGO, MOEDA, CambioCompra, CambioVenda, CambioInterno, CambioMedio) VALUES ('AKZ', 'Kwanza', 1, 1, 1, 1);
+INSERT INTO MOEDAS (CODIGO, MOEDA, CambioCompra, CambioVenda, CambioInterno, CambioMedio) VALUES ('AKZ', 'Kwanza', 1, 1, 1, 1), ('EUR', 'Euro', 0, 0, 0, 0);
 CREATE TABLE Facturas_IVA_isencao (ID LONG PRIMARY KEY, Codigo TEXT(10), Texto TEXT(100), Motivo TEXT(255), Taxa DOUBLE, TaxType TEXT(10), TaxCountryRegion TEXT(10));
 INSERT INTO Facturas_IVA_isencao VALUES (1, 'NOR', 'NOR', 'Taxa normal', 14, 'IVA', 'AO');
 CREATE TABLE PRODUTOS_TIPO (ID LONG PRIMARY KEY, TIPO TEXT(50), SAFTProductType TEXT(1), SAFTDeductibleTaxType TEXT(10), IVA_ID LONG);
@@ -43,8 +45,15 @@ CREATE TABLE PRODUTOS_CATEGORIAS (ID LONG PRIMARY KEY, NOME TEXT(100), DESCRICAO
 CREATE TABLE NAVEGADOR (ID LONG PRIMARY KEY, CODIGO TEXT(10), CHAVE TEXT(255), NOME TEXT(255), DESCRICAO TEXT(255), PAI TEXT(255), MODULO TEXT(100), TABELA TEXT(100), TABELAGRUPOS TEXT(100), TABELASTIPO TEXT(100), RELATORIO TEXT(255), LISTA TEXT(255), [SQL] MEMO, CONFIG MEMO, created_at DATETIME, updated_at DATETIME);
 CREATE TABLE POSTOS_LIC (IdSol LONG, ClientId LONG, NumberOfUsers LONG, NumberOfMolules LONG, PaternId LONG, LicenseStartDate DATETIME, LicenseEndDate DATETIME, Created_at DATETIME, Updated_at DATETIME, [hash] TEXT(255), ClientName TEXT(255), TaxPayer TEXT(255), ClientAddress TEXT(255), ClientCity TEXT(255), ClientCountry TEXT(255), Parceiro TEXT(255));
 CREATE TABLE POSTOS_LIC_MODULOS (id LONG PRIMARY KEY, [hash] TEXT(255), modulo_id LONG, modulo TEXT(50), descricao TEXT(255), hashModulo TEXT(255), tipo LONG, LicenseStartDate DATETIME, LicenseEndDate DATETIME, Created_at DATETIME, Updated_at DATETIME);
+CREATE TABLE FACTURAS_NUMERADOR (ID LONG PRIMARY KEY);
+CREATE TABLE POSTOS (ID LONG PRIMARY KEY);
+CREATE TABLE SUB_UNIDADES_CAIXAS (ID LONG PRIMARY KEY);
+CREATE TABLE MOVIMENTOS_STOCK (ID LONG PRIMARY KEY);
+CREATE TABLE BancosMovimentos (ID LONG PRIMARY KEY);
+CREATE TABLE CartoesMovimentos (ID LONG PRIMARY KEY);
 -- Reference rows that a new company keeps: the administrator profile, document and payment types,
--- receipt type, country and province.
+-- receipt type, country and province, and the navigator's modules, which the administrator profile
+-- may open.
 INSERT INTO UTILIZADOR_PERFIL VALUES (-2, 'Administrador', 'Acesso total');
 INSERT INTO FACTURAS_TIPO (ID, TIPO, DESCRICAO, SAFTSourceDocuments, SAFTInvoiceType, SAFTSourceBilling, FINANCEIRO_TIPO_ID, NivelAutorizacao, PROFORMA, Devolucao) VALUES
  (1, 'FT', 'Factura', 'SalesInvoices', 'FT', 'P', -1, 0, 0, 0), (2, 'FR', 'Factura/Recibo', 'SalesInvoices', 'FR', 'P', -1, 0, 0, 0),
@@ -55,3 +64,8 @@ INSERT INTO PAGAMENTOS_MODO VALUES (1, 'Numerário', 'NU');
 INSERT INTO RECIBOS_TIPO VALUES (1, 'Recibo');
 INSERT INTO PAISES VALUES (1, 'AO', 'Angola');
 INSERT INTO PROVINCIAS VALUES (1, 'Luanda');
+INSERT INTO NAVEGADOR (ID, CODIGO, CHAVE, NOME, PAI, MODULO) VALUES (1, '1', 'Vendas', 'Vendas', NULL, 'Vendas'), (2, '2', 'Compras', 'Compras', NULL, 'Compras'),
+ (3, '3', 'Artigos', 'Artigos', NULL, 'Artigos'), (4, '31', 'Armazem', 'Armazéns', 'Artigos', 'Artigos'), (5, '4', 'Tesouraria', 'Tesouraria', NULL, 'Tesouraria'),
+ (6, '41', 'TesourariaBancosContas', 'Contas bancárias', 'Tesouraria', 'Tesouraria');
+INSERT INTO NAVEGADOR_PERMISSOES (ID, UTILIZADOR_PERFIL, CHAVE, MODULO, PERMITE) VALUES (1, -2, 'Vendas', 'Vendas', 1), (2, -2, 'Compras', 'Compras', 1),
+ (3, -2, 'Artigos', 'Artigos', 1), (4, -2, 'Armazem', 'Artigos', 1), (5, -2, 'Tesouraria', 'Tesouraria', 1), (6, -2, 'TesourariaBancosContas', 'Tesouraria', 1);

@@ -9,13 +9,13 @@ internal static class AccessTests{
   if(!Directory.Exists(directory)) throw new DirectoryNotFoundException(directory);
   // The template must match this SHA-256 before anything is copied, so the seeded IDs and
   // looked-up rows line up with a known schema.
-  if(Zenvitor.DbUpdater.DatabaseService.HashFile(model)!="BA7B446747BD5598407DD3AE6BE8148B6D5FE42645C088B61E9C97D793C8E0DB") throw new System.InvalidOperationException("Modelo não validado.");
+  if(Zenvitor.DbUpdater.DatabaseService.HashFile(model)!="72CB05727054394106261C094ED35A43C027E7F81FDF82AC9D4A6997E11F8FA1") throw new System.InvalidOperationException("Modelo não validado.");
   // Copy refuses to overwrite, so a leftover synthetic-saft.mdb from an earlier run makes this
   // throw.
   string path=Path.Combine(directory,"synthetic-saft.mdb");File.Copy(model,path,false);
   // Each lookup takes Rows[0], so the template must already hold a province, the country with code
-  // AO, a client and a receipt type.
-  int i,dp,cliId,recTipo;using(var c=AdminService.Open(path,"",true)){i=System.Convert.ToInt32(AccessReader.Read(c,"SELECT TOP 1 ID FROM PROVINCIAS WHERE PROVINCIA IS NOT NULL AND PROVINCIA<>'' ORDER BY ID").Rows[0][0]);dp=System.Convert.ToInt32(AccessReader.Read(c,"SELECT TOP 1 ID FROM PAISES WHERE CODIGO='AO' ORDER BY ID").Rows[0][0]);cliId=System.Convert.ToInt32(AccessReader.Read(c,"SELECT TOP 1 ID FROM Clientes ORDER BY ID").Rows[0][0]);recTipo=System.Convert.ToInt32(AccessReader.Read(c,"SELECT TOP 1 ID FROM RECIBOS_TIPO ORDER BY ID").Rows[0][0]);
+  // AO and a receipt type. A clean template holds no clients, so one is seeded with the rest.
+  int i,dp,cliId,recTipo;using(var c=AdminService.Open(path,"",true)){i=System.Convert.ToInt32(AccessReader.Read(c,"SELECT TOP 1 ID FROM PROVINCIAS WHERE PROVINCIA IS NOT NULL AND PROVINCIA<>'' ORDER BY ID").Rows[0][0]);dp=System.Convert.ToInt32(AccessReader.Read(c,"SELECT TOP 1 ID FROM PAISES WHERE CODIGO='AO' ORDER BY ID").Rows[0][0]);cliId=9000;Insert(c,"Clientes","ID",cliId,"Nome","Entidade sintética","NIF","5000000001");recTipo=System.Convert.ToInt32(AccessReader.Read(c,"SELECT TOP 1 ID FROM RECIBOS_TIPO ORDER BY ID").Rows[0][0]);
    Insert(c,"UTILIZADOR_PERFIL","ID",-9000,"NOME","Teste isolado SAF-T");Insert(c,"UTILIZADOR","ID",9000,"NOME","Administrador de teste","LOGIN_NOME","SAFT-TEST","LOGIN_PASS",AdminService.LegacyHash("test-only"),"LOGIN_TIPO",0,"NIVEL_ID",3,"OPTACESSO",1,"PERFIL",-9000);
    Insert(c,"UNIDADES","ID",9000,"NOME","Empresa sintética","NIF","5000000000","M_Morada","Rua de teste","M_Provincia_ID",i,"M_Pais_ID",dp.ToString(),"MOEDA_CODIGO","AKZ");
    Insert(c,"SUB_UNIDADES","ID",9000,"UNIDADE_ID",9000,"NOME","Armazém de teste","NIF","5000000000","M_Morada","Rua de teste","M_Provincia_ID",i,"M_Pais_ID",dp.ToString(),"Filial","TESTE");
@@ -46,7 +46,7 @@ internal static class AccessTests{
   if(snp.Documents.Count(d=>d.Section==Section.Payments)!=1)throw new System.Exception("RC de FE não foi mapeado para Payments.");
   string xml=Path.Combine(directory,"synthetic-access.xml");Exporter.Save(snp,xml);if(Exporter.Validate(xml).Count!=0)throw new System.Exception("XML do adaptador Access inválido.");
   if(DatabaseService.HashFile(path)!=before)throw new System.Exception("A exportação alterou a MDB.");
-  if(DatabaseService.HashFile(model)!="BA7B446747BD5598407DD3AE6BE8148B6D5FE42645C088B61E9C97D793C8E0DB")throw new System.Exception("O modelo foi alterado.");
+  if(DatabaseService.HashFile(model)!="72CB05727054394106261C094ED35A43C027E7F81FDF82AC9D4A6997E11F8FA1")throw new System.Exception("O modelo foi alterado.");
   ConfigurationTests.Run(session,directory);
   // CreateNew throws if a report from an earlier run is still in the directory.
   using(var w=new StreamWriter(new FileStream(Path.Combine(directory,"saft-access-tests.json"),FileMode.CreateNew)))w.Write(new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(new{pass=6,checks=new[]{"Leitura Jet real do esquema do modelo","Cinco secções do Access para XML/XSD","FE excluído e RC classificado como pagamento","Isolamento entre unidades da mesma DB","SHA-256 da MDB idêntico antes/depois","Modelo original preservado"},note="Registos sintéticos numa cópia nova do modelo; teste técnico sem dados fiscais de clientes."}));
