@@ -95,6 +95,12 @@ namespace Zenvitor.SystemAdmin.Saft {
       var changed = XDocument.Load(xml); changed.Descendants(ns + "GrossTotal").First().Value = "999.00";
       var altered = Path.Combine(directory, "synthetic-altered.xml"); changed.Save(altered);
       check(Exporter.Compare(xml, altered).Any(v => v.Contains("GrossTotal")), "Comparador deteta alteração de montante");
+      // The schema holds types and mandatory elements: a date holding text, or an invoice without
+      // its Hash, is reported with the line it is on.
+      var text = File.ReadAllText(xml); var badDate = Path.Combine(directory, "synthetic-bad-date.xml"); var noHash = Path.Combine(directory, "synthetic-no-hash.xml");
+      File.WriteAllText(badDate, new System.Text.RegularExpressions.Regex("<InvoiceDate>[^<]*<").Replace(text, "<InvoiceDate>quinze de janeiro<", 1));
+      File.WriteAllText(noHash, new System.Text.RegularExpressions.Regex("<Hash>[^<]*</Hash>").Replace(text, "", 1));
+      check(Exporter.Validate(badDate).Any(e => e.StartsWith("Linha ") && e.Contains("quinze")) && Exporter.Validate(noHash).Any(e => e.StartsWith("Linha ")), "XSD rejeita data inválida e elemento obrigatório em falta, com a linha");
       // Saving over an existing path must raise IOException; the check after it also compares the
       // file hash with the first save, so the original file must be left byte-for-byte unchanged.
       var overwrite = false; try { Exporter.Save(Fixture(), xml); } catch (IOException) { overwrite = true; }
