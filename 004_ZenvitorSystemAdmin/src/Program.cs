@@ -56,11 +56,8 @@ namespace Zenvitor.SystemAdmin
                 new KeyValuePair<string, Action>("UserManagementTests", () => UserManagementTests.Run(fresh("users"), companyModel)),
                 new KeyValuePair<string, Action>("CatalogTests", () => CatalogTests.Run(fresh("catalog"), catalogModel, companyModel)),
                 new KeyValuePair<string, Action>("PermissionTests", () => PermissionTests.Run(fresh("permissions"), CompanyFromModel(companyModel, fresh("permissions-company")))),
+                new KeyValuePair<string, Action>("Saft.Tests", () => Saft.Tests.Run(fresh("saft"))),
             };
-            // The SAF-T export validates against the embedded SAF-T AO schema; without it the export cannot run.
-            if (typeof(Program).Assembly.GetManifestResourceInfo("SAFTAO1.01_01.xsd") != null)
-                tests.Add(new KeyValuePair<string, Action>("Saft.Tests", () => Saft.Tests.Run(fresh("saft"))));
-            else Console.WriteLine("NÃO EXECUTADO Saft.Tests: o esquema SAFTAO1.01_01.xsd não está embutido.");
             if (approved)
             {
                 tests.Add(new KeyValuePair<string, Action>("BootstrapTests", () => BootstrapTests.Run(fresh("bootstrap"), companyModel, catalogModel)));
