@@ -4,7 +4,7 @@
  * program), with one warehouse, customer and priced article added as the ERP would have them. A
  * timer closes the editor after it appears, so the run ends by itself; it prints what the editor
  * loaded and the action it returned (0 = closed, nothing saved), and exits with 1 when the editor
- * listed nothing.
+ * listed nothing or lost a quantity typed into a line before moving to another cell.
  */
 using System;
 using System.Data.OleDb;
@@ -36,6 +36,7 @@ internal static class Example
         Console.WriteLine(launcher.GetVersion() + " ping=" + launcher.Ping());
         launcher.SetUserInterfaceTheme(context.Theme);
         int lists = 0;
+        bool edited = false;
         var timer = new Timer { Interval = 1500 };
         timer.Tick += delegate
         {
@@ -48,6 +49,21 @@ internal static class Example
                 lists++;
                 Console.WriteLine("  lista: " + string.Join(", ", combo.Items.Cast<object>().Select(combo.GetItemText)));
             }
+            // Two manual lines; the quantity typed in the second is kept when the user moves on to
+            // another cell, which ends the edit while the grid changes its current cell.
+            DataGridView grid = Controls(form).OfType<DataGridView>().FirstOrDefault();
+            if (grid != null)
+            {
+                Button addLine = Controls(form).OfType<Button>().First(b => b.Text == "+ Linha manual");
+                addLine.PerformClick();
+                addLine.PerformClick();
+                grid.CurrentCell = grid.Rows[1].Cells[2];
+                grid.BeginEdit(true);
+                grid.EditingControl.Text = "3";
+                grid.CurrentCell = grid.Rows[0].Cells[3];
+                edited = Convert.ToDecimal(grid.Rows[1].Cells[2].Value) == 3;
+                Console.WriteLine("  linha editada: quantidade " + grid.Rows[1].Cells[2].Value);
+            }
             form.Close();
         };
         timer.Start();
@@ -55,7 +71,7 @@ internal static class Example
         timer.Stop();
         Console.WriteLine("Editor de documentos fechado; ação=" + action + ", documento=" + launcher.GetDocumentEditorSavedDocumentId() + ", tema=" + launcher.GetUserInterfaceTheme());
         File.Delete(database);
-        return lists > 0 ? 0 : 1;
+        return lists > 0 && edited ? 0 : 1;
     }
 
     private static System.Collections.Generic.IEnumerable<Control> Controls(Control parent)

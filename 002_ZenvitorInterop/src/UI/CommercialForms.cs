@@ -249,7 +249,7 @@ namespace Zenvitor.Interop.UI
             Shown += delegate { headerPanel.PerformLayout(); toolbarPanel.PerformLayout(); footerPanel.PerformLayout(); detailsPanel.PerformLayout(); };
             ApplyTheme();
             RefreshList();
-            searchText.Focus();
+            ActiveControl = searchText;
         }
 
         public int SelectedAction { get; private set; }

@@ -104,6 +104,8 @@ namespace Zenvitor.Interop.UI
             btnEscolher.SetBounds(232, 64, 76, 31);
             btnEscolher.Click += delegate { ChooseDocumentType(); };
             warehouseCombo = CreateLookup(325, 64, 230);
+            // Articles and their prices follow the warehouse the user picks.
+            warehouseCombo.SelectionChanged += delegate { if (warehouseCombo.SelectedItem != null) products = repository.LoadProducts(warehouseCombo.SelectedItem.Id); };
             documentDate = DatePicker(572, 64, 145, workDate);
             dueDate = DatePicker(734, 64, 145, workDate);
             paymentCombo = CreateLookup(896, 64, 240);
@@ -359,8 +361,9 @@ namespace Zenvitor.Interop.UI
 
         /// <summary>
         /// Runs after every cell edit. It copies the edited value into the line object behind the
-        /// row, then rebuilds the grid from the lines list, so the list stays the single source of
-        /// what is shown and totalled.
+        /// row, then rewrites that row and the totals from the line, so the list stays the single
+        /// source of what is shown and totalled. The grid is not rebuilt here: the edit may end
+        /// while the grid is moving to another cell, and rows cannot be cleared during that move.
         /// </summary>
         private void LinesGridCellEndEdit(object sender, DataGridViewCellEventArgs e)
         {
@@ -394,15 +397,15 @@ namespace Zenvitor.Interop.UI
                 else if (e.ColumnIndex == 4) line.Discount = DecimalValue(row.Cells[4].Value, line.Discount);
                 else if (e.ColumnIndex == 6) line.Notes = Convert.ToString(row.Cells[6].Value, CultureInfo.CurrentCulture) ?? string.Empty;
                 // Column 5 (Total) is read-only and never written back. It is taken again from
-                // line.Total on the refresh.
-                RefreshLinesGrid();
+                // line.Total when the row is rewritten.
+                ShowLine(row, line);
             }
             catch (Exception ex)
             {
                 MessageBox.Show(this, ex.Message, "Linha do documento", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                // Rebuilding the grid after a failure shows the values still held by the line,
+                // Rewriting the row after a failure shows the values still held by the line,
                 // which drops whatever was typed.
-                RefreshLinesGrid();
+                ShowLine(row, line);
             }
         }
 
@@ -437,6 +440,12 @@ namespace Zenvitor.Interop.UI
                 int index = linesGrid.Rows.Add(new object[] { line.ProductCode, line.Description, line.Quantity, line.UnitPrice, line.Discount, line.Total, line.Notes });
                 linesGrid.Rows[index].Tag = line;
             }
+            UpdateTotals();
+        }
+
+        private void ShowLine(DataGridViewRow row, DocumentEditorLine line)
+        {
+            row.SetValues(line.ProductCode, line.Description, line.Quantity, line.UnitPrice, line.Discount, line.Total, line.Notes);
             UpdateTotals();
         }
 

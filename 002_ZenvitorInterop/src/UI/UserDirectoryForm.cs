@@ -277,7 +277,7 @@ namespace Zenvitor.Interop.UI
             // UpdateSelection call applies the theme again with the selected user's status.
             ApplyTheme();
             RefreshList();
-            searchText.Focus();
+            ActiveControl = searchText;
         }
 
         /// <summary>

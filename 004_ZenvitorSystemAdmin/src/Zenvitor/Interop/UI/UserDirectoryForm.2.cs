@@ -187,9 +187,9 @@ namespace Zenvitor.Interop.UI
             detailsPanel.Layout += delegate
             {
                 // Pins the three action buttons near the bottom of the details panel, but never
-                // above y=330, so they cannot overlap the contact text. AutoScroll handles panels
-                // that are too short.
-                newDetailsButton.Top = Math.Max(330, detailsPanel.ClientSize.Height - 156);
+                // above y=386, so they stay below the contact text and the status label.
+                // AutoScroll handles panels that are too short.
+                newDetailsButton.Top = Math.Max(386, detailsPanel.ClientSize.Height - 156);
                 editButton.Top = newDetailsButton.Bottom + 10;
                 profileButton.Top = editButton.Bottom + 10;
             };
@@ -208,7 +208,7 @@ namespace Zenvitor.Interop.UI
             // tree. RefreshList then fills the list and triggers the first selection update.
             ApplyTheme();
             RefreshList();
-            searchText.Focus();
+            ActiveControl = searchText;
         }
 
         public int SelectedAction { get; private set; }
