@@ -87,6 +87,9 @@ namespace Zenvitor.DbUpdater
                         WriteLedger(connection, modelVersion, manifestHash, coreVersion);
                     }
                     result.Mode = "ReplicaComReconstrucaoDeIndices";
+                    // Pooled OLE DB objects still hold the replica after the connection is
+                    // disposed; releasing them lets File.Replace move it.
+                    OleDbConnection.ReleaseObjectPool();
                     // Opening with FileShare.None and closing at once throws if another process
                     // holds the database open, before File.Replace is tried.
                     using (var source = File.Open(database, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
@@ -163,6 +166,7 @@ namespace Zenvitor.DbUpdater
                 // The report is only written when at least one row was rejected; the swap goes
                 // ahead even with rejected rows.
                 if (rejected.Count > 0) { WriteRejected(rejectedReport, database, verifiedBackup, rejected); result.RejectedRows = rejected.Count; result.RejectedReport = rejectedReport; }
+                OleDbConnection.ReleaseObjectPool();
                 using (var source = File.Open(database, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
                 { }
                 File.Replace(workingReplica, database, swapBackup, true);
