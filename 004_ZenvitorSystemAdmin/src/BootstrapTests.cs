@@ -199,6 +199,7 @@ namespace Zenvitor.SystemAdmin
             check(sqlRead.IsQuery&&sqlRead.Table.Rows.Count==1&&SqlConsoleService.ToJson(sqlRead.Table).Contains("TEST001"),"Consola executa SELECT e serializa o resultado em JSON");
             var sqlWrite=SqlConsoleService.Execute(session,"UPDATE EMPRESAS SET M_Telefone='222000000' WHERE ID=1");
             check(!sqlWrite.IsQuery&&sqlWrite.Affected==1,"Consola executa alterações confirmáveis em transação");
+            check(!SqlConsoleService.IsQuery("SELECT * INTO EMPRESAS_COPIA FROM EMPRESAS"),"Consola pede confirmação para SELECT ... INTO");
             using(var target=AdminService.Open(o.Destination,"",false))check(Convert.ToString(PermissionService.Read(target,"SELECT M_Telefone FROM EMPRESAS WHERE ID=1").Rows[0][0])=="222000000","Alteração da consola foi confirmada apenas no destino de teste");
             string syncDirectory=Path.Combine(directory,"sync");Directory.CreateDirectory(syncDirectory);
             // Derives a large, random company id so the registry key cannot clash with a real

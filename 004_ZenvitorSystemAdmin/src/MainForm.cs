@@ -752,16 +752,19 @@ namespace Zenvitor.SystemAdmin
                 {
                     EndSession();
                     // The catalog is reread so the new company appears in the list. Initial setup
-                    // mode ends only once the catalog holds at least one company.
+                    // mode ends only once the catalog holds at least one company; it is set before
+                    // the list, whose selection handler redraws the context and home page with it.
                     var available = AdminService.Companies(catalog.Text.Trim(), root);
-                    companies.DataSource = available;
-                    session = dialog.CreatedSession;
                     initialSetupMode = available.Count == 0;
+                    companies.DataSource = available;
                     // The wizard may return without a session. In that case the user must pick the
                     // new company and sign in manually.
-                    if (session != null)
+                    if (dialog.CreatedSession != null)
                     {
-                        companies.SelectedItem = available.FirstOrDefault(x => x.Id == session.Company.Id);
+                        // Selecting the new company runs the selection handler, which ends any
+                        // session, so the created session is taken only afterwards.
+                        companies.SelectedItem = available.FirstOrDefault(x => x.Id == dialog.CreatedSession.Company.Id);
+                        session = dialog.CreatedSession;
                         login.Text = "Terminar sessão";
                         context.Text = session.Company.Name + " | Conta: " + session.UserName + " | " + session.Company.Database;
                         SetStatus("Empresa, primeiro administrador e serviços iniciais configurados. Sessão iniciada.");

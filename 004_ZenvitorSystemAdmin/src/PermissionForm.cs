@@ -74,7 +74,7 @@ namespace Zenvitor.SystemAdmin
             FlowLayoutPanel filters = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 48, Padding = new Padding(12, 6, 4, 0), WrapContents = false };
             AddField(filters, "Pesquisar", search);
             AddField(filters, "Módulo", module);
-            filters.Controls.Add(Button("Limpar filtros", delegate { search.Clear(); module.SelectedIndex = 0; tree.SelectedNode = tree.Nodes[0]; RefreshLists(); }));
+            filters.Controls.Add(Button("Limpar filtros", delegate { search.Clear(); if (module.Items.Count > 0) module.SelectedIndex = 0; if (tree.Nodes.Count > 0) tree.SelectedNode = tree.Nodes[0]; RefreshLists(); }));
 
             SplitContainer split = new SplitContainer { Size = new Size(1200, 500), Dock = DockStyle.Fill, SplitterDistance = 245, FixedPanel = FixedPanel.Panel1, Panel1MinSize = 170 };
             split.Panel1.Controls.Add(tree);

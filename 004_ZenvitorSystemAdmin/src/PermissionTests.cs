@@ -176,6 +176,10 @@ namespace Zenvitor.SystemAdmin
             check(loaded.Items.Count>0, "Carrega catálogo do modelo real em cópia isolada ("+loaded.Items.Count+" itens, "+loadMs+" ms)");
             using (var form=new PermissionForm(null,false,0)) {
                 form.StartPosition=FormStartPosition.Manual; form.Location=new Point(-32000,-32000); form.ShowInTaskbar=false; form.Show(); Application.DoEvents();
+                // Before any profile is loaded the module list and the tree are empty.
+                var clearFilters=form.Controls.OfType<FlowLayoutPanel>().SelectMany(p=>p.Controls.OfType<Button>()).First(b=>b.Text=="Limpar filtros");
+                bool cleared=true; try { clearFilters.PerformClick(); } catch (ArgumentOutOfRangeException) { cleared=false; }
+                check(cleared,"Limpar filtros sem perfil carregado");
                 clock.Restart(); form.SetEdit(loaded); Application.DoEvents(); clock.Stop();
                 check(Field<PermissionMarkupList>(form,"available").Items.Count==loaded.Items.Count,"Janela carrega catálogo real completo ("+clock.ElapsedMilliseconds+" ms)");
                 clock.Restart(); for(var i=0;i<100;i++) PermissionService.Filter(loaded,"",null,"doc",false); clock.Stop();

@@ -441,10 +441,10 @@ namespace Zenvitor.SystemAdmin
             var refreshed = Detect(product.Slug == Sync || product.Slug == Erp
                 ? product.Directory : Path.GetDirectoryName(product.Executable))
                 .FirstOrDefault(p => p.Slug == product.Slug && SamePath(p.Directory, product.Directory));
-            if (ParseVersion(product.Slug, refreshed?.VersionText) < ParseVersion(product.Slug, package.version))
-                throw new InvalidOperationException("A versão esperada ainda não foi confirmada na pasta instalada. Consulte o log do setup.");
             if (refreshed == null || ParseVersion(product.Slug, refreshed.VersionText) == null)
                 throw new InvalidOperationException("Não foi possível confirmar a versão instalada.");
+            if (ParseVersion(product.Slug, refreshed?.VersionText) < ParseVersion(product.Slug, package.version))
+                throw new InvalidOperationException("A versão esperada ainda não foi confirmada na pasta instalada. Consulte o log do setup.");
             return "Instalado · " + refreshed.VersionText;
         }
 

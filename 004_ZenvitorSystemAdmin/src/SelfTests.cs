@@ -131,14 +131,14 @@ internal static class SelfTests {
         Directory.CreateDirectory(source);
         var sourcePath = Path.Combine(source, "Empresas.mdb");
         File.Copy(catalogModel, sourcePath, false);
-        // The model is hashed before startup runs so any change to it by EnsureCatalog is
-        // detected.
-        var sourceHash = DatabaseService.HashFile(catalogModel);
+        // The model copy under root, the one startup reads, is hashed before startup runs so any
+        // change to it by EnsureCatalog is detected.
+        var sourceHash = DatabaseService.HashFile(sourcePath);
         var first = StartupService.EnsureCatalog("DSN_INEXISTENTE_TESTE", root);
         check(first.Created && File.Exists(first.Path) && AdminService.Companies(first.Path, root).Count == 0, "Máquina vazia cria catálogo sem exigir login");
         var second = StartupService.EnsureCatalog(first.Path, root);
         check(!second.Created && string.Equals(first.Path, second.Path, StringComparison.OrdinalIgnoreCase), "Segundo arranque reutiliza catálogo sem o substituir");
-        check(sourceHash == DatabaseService.HashFile(catalogModel), "Modelo de catálogo permanece intacto");
+        check(sourceHash == DatabaseService.HashFile(sourcePath), "Modelo de catálogo permanece intacto");
     }
 
     private static void Integration(string directory, Action<bool, string> check) {

@@ -74,7 +74,10 @@ namespace Zenvitor.SystemAdmin
             // run starting while one is still in flight.
             if(!execute.Enabled)return;
             try{
-                bool query=SqlConsoleService.IsQuery(sql.Text);
+                // The text is read once, on the UI thread, so the statement that runs is the one
+                // that was classified and confirmed.
+                string text=sql.Text;
+                bool query=SqlConsoleService.IsQuery(text);
                 // Anything not classed as a query needs an explicit Yes, and the default button is
                 // No, so pressing Enter cancels.
                 if(!query && MessageBox.Show(this,
@@ -87,10 +90,9 @@ namespace Zenvitor.SystemAdmin
                 execute.Enabled=false;
                 UseWaitCursor=true;
                 status.Text=query?"A executar consulta…":"A executar alteração transacional…";
-                // Runs off the UI thread; the SQL text is read inside the lambda, before any later
-                // edits could matter only if the user types during the run.
+                // Runs off the UI thread, on the text read above.
                 SqlConsoleResult outcome=await System.Threading.Tasks.Task.Run(()=>
-                    SqlConsoleService.Execute(session,sql.Text));
+                    SqlConsoleService.Execute(session,text));
                 // The grid and the Export button share this table, so an export always writes what
                 // is on screen.
                 result=outcome.Table;

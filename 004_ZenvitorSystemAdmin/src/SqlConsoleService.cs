@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 
 namespace Zenvitor.SystemAdmin
@@ -25,8 +26,8 @@ namespace Zenvitor.SystemAdmin
         {
             string value=Normalize(sql).TrimStart();
             // Only SELECT and TRANSFORM statements count as queries. Everything else takes the
-            // write path, which runs inside a transaction.
-            return value.StartsWith("SELECT",StringComparison.OrdinalIgnoreCase)||value.StartsWith("TRANSFORM",StringComparison.OrdinalIgnoreCase);
+            // write path, which runs inside a transaction, and so does a make-table SELECT ... INTO.
+            return (value.StartsWith("SELECT",StringComparison.OrdinalIgnoreCase)&&!Regex.IsMatch(value,@"\bINTO\b",RegexOptions.IgnoreCase))||value.StartsWith("TRANSFORM",StringComparison.OrdinalIgnoreCase);
         }
         /// <summary>
         /// The audit stores only a SHA-256 hash of the SQL, so the log can match a known statement

@@ -448,10 +448,11 @@ namespace Zenvitor.SystemAdmin
                 { var value = cmd.ExecuteScalar(); id = checked(Math.Max(0, value == DBNull.Value ? 0 : Convert.ToInt32(value)) + 1); }
                 using (var cmd = new OleDbCommand("SELECT MIN(ID) FROM UTILIZADOR_PERFIL", c))
                 { var value = cmd.ExecuteScalar(); profile = checked(Math.Min(0, value == DBNull.Value ? 0 : Convert.ToInt32(value)) - 1); }
-                using (var cmd = new OleDbCommand("SELECT MAX(ID) FROM SUB_UNIDADES", c))
+                using (var cmd = new OleDbCommand("SELECT MAX(ID) FROM (SELECT ID FROM SUB_UNIDADES UNION ALL SELECT ID FROM UNIDADES UNION ALL SELECT ID FROM EMPRESAS)", c))
                 { var value = cmd.ExecuteScalar(); warehouse = checked(Math.Max(0, value == DBNull.Value ? 0 : Convert.ToInt32(value)) + 1); }
-                // The company and branch reuse the new warehouse number, so one value serves
-                // EMPRESAS, UNIDADES and the warehouse's UNIDADE_ID.
+                // The company and branch reuse the new warehouse number, taken above the IDs of
+                // all three tables, so one value serves EMPRESAS, UNIDADES and the warehouse's
+                // UNIDADE_ID.
                 var company = warehouse;
                 object ivaExempt;
                 // The first VAT exemption ID and the first currency code are taken from the model

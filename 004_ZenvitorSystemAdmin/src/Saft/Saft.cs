@@ -95,6 +95,11 @@ namespace Zenvitor.SystemAdmin.Saft {
       var changed = XDocument.Load(xml); changed.Descendants(ns + "GrossTotal").First().Value = "999.00";
       var altered = Path.Combine(directory, "synthetic-altered.xml"); changed.Save(altered);
       check(Exporter.Compare(xml, altered).Any(v => v.Contains("GrossTotal")), "Comparador deteta alteração de montante");
+      // Two lines of one article are told apart: a change in the first of them is reported.
+      var twoLines = XDocument.Load(xml); var firstLine = twoLines.Descendants(ns + "Line").First(); firstLine.AddAfterSelf(new XElement(firstLine));
+      var sameArticle = Path.Combine(directory, "synthetic-same-article.xml"); twoLines.Save(sameArticle);
+      firstLine.Element(ns + "Quantity").Value = "7"; var sameArticleChanged = Path.Combine(directory, "synthetic-same-article-changed.xml"); twoLines.Save(sameArticleChanged);
+      check(Exporter.Compare(sameArticle, sameArticleChanged).Any(v => v.Contains("Quantity")), "Comparador distingue linhas do mesmo artigo");
       // The schema holds types and mandatory elements: a date holding text, or an invoice without
       // its Hash, is reported with the line it is on.
       var text = File.ReadAllText(xml); var badDate = Path.Combine(directory, "synthetic-bad-date.xml"); var noHash = Path.Combine(directory, "synthetic-no-hash.xml");
