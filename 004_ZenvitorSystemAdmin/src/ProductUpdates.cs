@@ -443,7 +443,7 @@ namespace Zenvitor.SystemAdmin
                 .FirstOrDefault(p => p.Slug == product.Slug && SamePath(p.Directory, product.Directory));
             if (refreshed == null || ParseVersion(product.Slug, refreshed.VersionText) == null)
                 throw new InvalidOperationException("Não foi possível confirmar a versão instalada.");
-            if (ParseVersion(product.Slug, refreshed?.VersionText) < ParseVersion(product.Slug, package.version))
+            if (ParseVersion(product.Slug, refreshed.VersionText) < ParseVersion(product.Slug, package.version))
                 throw new InvalidOperationException("A versão esperada ainda não foi confirmada na pasta instalada. Consulte o log do setup.");
             return "Instalado · " + refreshed.VersionText;
         }
