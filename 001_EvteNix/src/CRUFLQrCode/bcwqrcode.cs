@@ -34,7 +34,7 @@ namespace CRUFLQrCode {
             int errorCorrectionLevel = 1, bool allowSpecialChars = true, int fnc1Mode = (int)EvteNix.QrCode.Fnc1Mode.None, int quietZoneWidth = 0, int borderWidth = 0, string characterOutputEncoding = "UTF-8") {
             if (string.IsNullOrEmpty(strInput) || partNum < 0) return "";
             if (symbolSize < 1) symbolSize = 1;
-            if (symbolSize > 44) symbolSize = 40;
+            if (symbolSize > 40) symbolSize = 40;
             if (errorCorrectionLevel < 1) errorCorrectionLevel = 1;
             if (errorCorrectionLevel > 4) errorCorrectionLevel = 4;
             if (fnc1Mode < 0) fnc1Mode = (int)EvteNix.QrCode.Fnc1Mode.None;
@@ -52,8 +52,7 @@ namespace CRUFLQrCode {
             int startIndex = partNum * PARTSIZE;
             if (startIndex >= encodedStr.Length) return "";
             int numChars = Math.Min(encodedStr.Length - startIndex, PARTSIZE);
-            string output = encodedStr.Substring(startIndex, numChars);
-            return output;
+            return encodedStr.Substring(startIndex, numChars);
         }
 
         // *************************************************************************
@@ -70,17 +69,17 @@ namespace CRUFLQrCode {
         // Hex string to byte array helpers
         // *************************************************************************
         private int GetHexVal(char hex) {
-            int val = (int)hex;
+            int val = hex;
             return val - (val < 58 ? 48 : val < 97 ? 55 : 87);
         }
 
-        private byte[] HexStringToByteArray(string String) {
-            if (String.Length % 2 == 1) throw new Exception("AES Decryption key length is not the proper length.");
-            var Bytes = new byte[String.Length >> 1];
-            for (int i = 0; i < String.Length >> 1; ++i) {
-                Bytes[i] = (byte)((GetHexVal(String[i << 1]) << 4) + (GetHexVal(String[(i << 1) + 1])));
+        private byte[] HexStringToByteArray(string hex) {
+            if (hex.Length % 2 == 1) throw new Exception("AES Decryption key length is not the proper length.");
+            var bytes = new byte[hex.Length >> 1];
+            for (int i = 0; i < hex.Length >> 1; ++i) {
+                bytes[i] = (byte)((GetHexVal(hex[i << 1]) << 4) + (GetHexVal(hex[(i << 1) + 1])));
             }
-            return Bytes;
+            return bytes;
         }
 
         // *************************************************************************
@@ -90,9 +89,9 @@ namespace CRUFLQrCode {
             int errorCorrectionLevel = 1, bool allowSpecialChars = true, int fnc1Mode = (int)EvteNix.QrCode.Fnc1Mode.None, int quietZoneWidth = 0, int borderWidth = 0,
             string characterInputEncoding = "UTF-16", string characterOutputEncoding = "UTF-8") {
             byte[] barcodeBytes = HexStringToByteArray(strHexInput);
-            System.Text.Encoding jisEncoding = System.Text.Encoding.GetEncoding(characterInputEncoding);
-            string barcodeEncoding = jisEncoding.GetString(barcodeBytes);
-            return QrCodeEncode(partNum, barcodeEncoding, symbolSize, errorCorrectionLevel, allowSpecialChars, fnc1Mode, quietZoneWidth, borderWidth, characterOutputEncoding);
+            System.Text.Encoding inputEncoding = System.Text.Encoding.GetEncoding(characterInputEncoding);
+            string barcodeText = inputEncoding.GetString(barcodeBytes);
+            return QrCodeEncode(partNum, barcodeText, symbolSize, errorCorrectionLevel, allowSpecialChars, fnc1Mode, quietZoneWidth, borderWidth, characterOutputEncoding);
         }
 
         // *************************************************************************
@@ -102,7 +101,7 @@ namespace CRUFLQrCode {
             int errorCorrectionLevel = 1, bool allowSpecialChars = true, int fnc1Mode = (int)EvteNix.QrCode.Fnc1Mode.None, int quietZoneWidth = 0, int borderWidth = 0,
             string characterInputEncoding = "UTF-16", string characterOutputEncoding = "UTF-8") {
             if (strHexArrayInput == null) return "";
-            if (strHexArrayInput != null && strHexArrayInput.Length != 0 && strHexArrayInput[0] == "63697173")
+            if (strHexArrayInput.Length != 0 && strHexArrayInput[0] == "63697173")
                 return EncodeFromQrBillHexArray(partNum, strHexArrayInput, symbolSize, errorCorrectionLevel, allowSpecialChars,
                     fnc1Mode, quietZoneWidth, borderWidth, characterInputEncoding, characterOutputEncoding);
             string strHexInput = "";
@@ -117,13 +116,13 @@ namespace CRUFLQrCode {
         private string EncodeFromQrBillHexArray(int partNum, string[] strHexArrayInput, int symbolSize = 1,
             int errorCorrectionLevel = 1, bool allowSpecialChars = true, int fnc1Mode = (int)EvteNix.QrCode.Fnc1Mode.None, int quietZoneWidth = 0, int borderWidth = 0,
             string characterInputEncoding = "UTF-16", string characterOutputEncoding = "UTF-8") {
-            System.Text.Encoding jisEncoding = System.Text.Encoding.GetEncoding(characterInputEncoding);
+            System.Text.Encoding inputEncoding = System.Text.Encoding.GetEncoding(characterInputEncoding);
             string[] strArrayInput = new string[strHexArrayInput.Length];
             for (int i = 0; i < strHexArrayInput.Length; ++i) {
                 string item = strHexArrayInput[i];
                 byte[] barcodeBytes = HexStringToByteArray(item);
-                string barcodeEncoding = jisEncoding.GetString(barcodeBytes);
-                strArrayInput[i] = barcodeEncoding;
+                string barcodeText = inputEncoding.GetString(barcodeBytes);
+                strArrayInput[i] = barcodeText;
             }
             var qrBill = new EvteNix.QrCode.QrBill.QrBillEncoder();
             string strInput = qrBill.Encode(strArrayInput);
@@ -145,8 +144,8 @@ namespace CRUFLQrCode {
         public string CharWToUtf8Hex(int chrW) {
             if (chrW < 0 || chrW > 65535) return "";
             byte[] bytes = { (byte)(chrW % 0x100), (byte)(chrW / 0x100) };
-            string sinputWindows = System.Text.Encoding.Unicode.GetString(bytes);
-            byte[] utf8Bytes = System.Text.Encoding.UTF8.GetBytes(sinputWindows);
+            string character = System.Text.Encoding.Unicode.GetString(bytes);
+            byte[] utf8Bytes = System.Text.Encoding.UTF8.GetBytes(character);
             string utf8Hex = BitConverter.ToString(utf8Bytes);
             return utf8Hex.Replace("-", "");
         }
@@ -159,8 +158,8 @@ namespace CRUFLQrCode {
             try {
                 System.Text.Encoding codepageEncoding = System.Text.Encoding.GetEncoding(codepage);
                 byte[] bytes = { (byte)chr };
-                string sinputWindows = codepageEncoding.GetString(bytes);
-                byte[] utf8Bytes = System.Text.Encoding.UTF8.GetBytes(sinputWindows);
+                string character = codepageEncoding.GetString(bytes);
+                byte[] utf8Bytes = System.Text.Encoding.UTF8.GetBytes(character);
                 string utf8Hex = BitConverter.ToString(utf8Bytes);
                 return utf8Hex.Replace("-", "");
             } catch (Exception) {
