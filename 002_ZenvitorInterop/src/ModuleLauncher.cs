@@ -2,10 +2,8 @@ using System;
 using System.Globalization;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Windows.Forms;
 using Zenvitor.Interop.Contracts;
-using Zenvitor.Interop.Data;
 using Zenvitor.Interop.UI;
 
 namespace Zenvitor.Interop

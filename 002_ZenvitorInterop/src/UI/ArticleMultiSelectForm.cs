@@ -67,7 +67,7 @@ namespace Zenvitor.Interop.UI
             var searchIcon = NewLabel("⌕", 44, 90, 28, 25, 16F, false, theme.MutedText);
             searchBox.Padding = new Padding(26, 0, 0, 0);
             quantityBox = new NumericUpDown {
-                Location = new Point(834, 86), Width = 120, DecimalPlaces = 3, Minimum = (decimal)0.001,
+                Location = new Point(834, 86), Width = 120, DecimalPlaces = 3, Minimum = 0.001m,
                 Maximum = 1000000, Value = 1, TextAlign = HorizontalAlignment.Right,
                 BackColor = theme.Surface, ForeColor = theme.Text
             };

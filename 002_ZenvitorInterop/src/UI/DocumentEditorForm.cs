@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using Zenvitor.Interop.Contracts;
 using Zenvitor.Interop.Data;
 using System.Drawing;
@@ -73,13 +72,13 @@ namespace Zenvitor.Interop.UI
             var glyphLabel = Label("C", 30, 18, 38, 38, 26, true, theme.Accent);
             Label titleLabel = Label("Novo documento", 73, 17, 390, 29, 18, true, Color.White);
             Label subtitleLabel = Label("Documentos  /  Editor avançado", 75, 49, 420, 22, 9, false, Color.FromArgb(202, 211, 221));
-            Label roundedDraftLabel = Label("RASCUNHO SEGURO", 504, 28, 150, 28, 8.5f, true, Color.FromArgb(240, 203, 216));
-            roundedDraftLabel.BackColor = Color.FromArgb(65, 33, 48);
-            roundedDraftLabel.TextAlign = ContentAlignment.MiddleCenter;
+            Label draftLabel = Label("RASCUNHO SEGURO", 504, 28, 150, 28, 8.5f, true, Color.FromArgb(240, 203, 216));
+            draftLabel.BackColor = Color.FromArgb(65, 33, 48);
+            draftLabel.TextAlign = ContentAlignment.MiddleCenter;
             Label companyLabel = Label(string.IsNullOrWhiteSpace(companyName) ? "ZENVITOR ERP" : companyName.Trim(), 940, 25, 350, 24, 9.5f, true, Color.White);
             companyLabel.TextAlign = ContentAlignment.MiddleRight;
             companyLabel.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-            panel.Controls.AddRange(new Control[] { accent, glyphLabel, titleLabel, subtitleLabel, roundedDraftLabel, companyLabel });
+            panel.Controls.AddRange(new Control[] { accent, glyphLabel, titleLabel, subtitleLabel, draftLabel, companyLabel });
             panel.Layout += delegate
             {
                 // Keeps the company name right-aligned with a 28 px margin when the header
@@ -100,9 +99,9 @@ namespace Zenvitor.Interop.UI
             documentTypeText = TextField(18, 64, 208);
             documentTypeText.ReadOnly = true;
             documentTypeText.TabStop = false;
-            Button btnEscolher = Button("Escolher", false);
-            btnEscolher.SetBounds(232, 64, 76, 31);
-            btnEscolher.Click += delegate { ChooseDocumentType(); };
+            Button chooseTypeButton = Button("Escolher", false);
+            chooseTypeButton.SetBounds(232, 64, 76, 31);
+            chooseTypeButton.Click += delegate { ChooseDocumentType(); };
             warehouseCombo = CreateLookup(325, 64, 230);
             // Articles and their prices follow the warehouse the user picks.
             warehouseCombo.SelectionChanged += delegate { if (warehouseCombo.SelectedItem != null) products = repository.LoadProducts(warehouseCombo.SelectedItem.Id); };
@@ -110,7 +109,7 @@ namespace Zenvitor.Interop.UI
             dueDate = DatePicker(734, 64, 145, workDate);
             paymentCombo = CreateLookup(896, 64, 240);
             headerCard.Controls.AddRange(new Control[] {
-                Label("TIPO DE DOCUMENTO", 18, 43, 230, 18, 8, true, theme.MutedText), documentTypeText, btnEscolher,
+                Label("TIPO DE DOCUMENTO", 18, 43, 230, 18, 8, true, theme.MutedText), documentTypeText, chooseTypeButton,
                 Label("ARMAZÉM", 325, 43, 160, 18, 8, true, theme.MutedText), warehouseCombo,
                 Label("DATA", 572, 43, 150, 18, 8, true, theme.MutedText), documentDate,
                 Label("VENCIMENTO", 734, 43, 150, 18, 8, true, theme.MutedText), dueDate,
@@ -464,8 +463,7 @@ namespace Zenvitor.Interop.UI
 
         private void UpdateDocumentState()
         {
-            DocumentTypeItem selectedType = selectedDocumentType;
-            if (selectedType != null && selectedType.IsPurchase)
+            if (selectedDocumentType != null && selectedDocumentType.IsPurchase)
             {
                 stateLabel.Text = "Compra não fiscal: pode usar data anterior. A emissão fiscal não será gerada neste editor.";
                 stateLabel.ForeColor = Color.FromArgb(36, 116, 78);

@@ -344,9 +344,9 @@ namespace Zenvitor.Interop.UI
             // A list with no client area yet, such as one that is not laid out or is minimized,
             // keeps its current widths.
             if (clientWidth <= 0) return;
-            int dpiFactor = ScreenDpi, fixedWidth = (102 + 6) * dpiFactor / 96, scrollbarSafety = 0;
-            int levelW = (96 + scrollbarSafety) * dpiFactor / 96;
-            int platformW = (82 + scrollbarSafety) * dpiFactor / 96;
+            int dpi = ScreenDpi, fixedWidth = (102 + 6) * dpi / 96, scrollbarSafety = 0;
+            int levelW = (96 + scrollbarSafety) * dpi / 96;
+            int platformW = (82 + scrollbarSafety) * dpi / 96;
             // Math.Max keeps the shared width positive when the list is narrower than the fixed
             // columns, so no width goes negative.
             int variable = Math.Max(3, clientWidth - fixedWidth - levelW - platformW);
