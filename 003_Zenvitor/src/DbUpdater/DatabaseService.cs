@@ -23,7 +23,7 @@ namespace Zenvitor.DbUpdater
         /// <summary>SHA-256 of the validated company model (the same pin as the company bootstrap).</summary>
         private const string ApprovedModelHash = "72CB05727054394106261C094ED35A43C027E7F81FDF82AC9D4A6997E11F8FA1";
         private const string ModelVersion = "20261015.01";
-        private const int TextType = 130, LongType = 3, BooleanType = 11;
+        internal const int TextType = 130, LongType = 3, BooleanType = 11;
         private readonly string model;
 
         public DatabaseService(string model) { this.model = model; }

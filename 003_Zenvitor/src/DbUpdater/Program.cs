@@ -34,7 +34,6 @@ namespace Zenvitor.DbUpdater
             {
                 if (jsonMode)
                 {
-                    var output = Arg(args, "--report", "");
                     // A report path without a .json extension is rejected before any database is
                     // opened, so the output can never overwrite a database file.
                     if (!reportIsJson)
@@ -49,7 +48,7 @@ namespace Zenvitor.DbUpdater
                         result = service.Compare(Arg(args, "--database", ""), "");
                     // MaxJsonLength is raised because the serializer's default limit can be
                     // exceeded by large difference lists.
-                    File.WriteAllText(output, new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Serialize(result));
+                    File.WriteAllText(report, new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Serialize(result));
                     return 0;
                 }
 
@@ -85,11 +84,10 @@ namespace Zenvitor.DbUpdater
             }
             catch (System.Exception exception)
             {
-                var output = Arg(args, "--report", "");
                 // The error is written to the report only when it is a .json path; any failure
                 // while writing it is ignored so the exit code stays 1.
                 if (reportIsJson)
-                    try { File.WriteAllText(output, new JavaScriptSerializer().Serialize(new { error = exception.Message })); }
+                    try { File.WriteAllText(report, new JavaScriptSerializer().Serialize(new { error = exception.Message })); }
                     catch { }
                 // A message box appears only in interactive mode, so headless and render runs
                 // never block waiting for a click.

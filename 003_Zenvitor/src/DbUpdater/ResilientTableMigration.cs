@@ -8,17 +8,14 @@
  * bulk or row by row, collecting rows that fail to insert. Rejected rows go to a JSON report, and
  * any failure is rethrown with the path of the replica left behind.
  */
-using Microsoft.CSharp.RuntimeBinder;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.OleDb;
-using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace Zenvitor.DbUpdater
 {
@@ -40,7 +37,7 @@ namespace Zenvitor.DbUpdater
             var workingReplica = Path.Combine(directory, "working_" + Guid.NewGuid().ToString("N") + Path.GetExtension(database));
             // Receives the replaced database during File.Replace; the UTC timestamp down to
             // milliseconds keeps earlier swap files from being overwritten.
-            var swapBackup = Path.Combine(Path.GetDirectoryName(verifiedBackup), Path.GetFileNameWithoutExtension(database) + "_swap_" + DateTime.UtcNow.ToString("yyyyMMddTHHmmssfff") + Path.GetExtension(database));
+            var swapBackup = Path.Combine(directory, Path.GetFileNameWithoutExtension(database) + "_swap_" + DateTime.UtcNow.ToString("yyyyMMddTHHmmssfff") + Path.GetExtension(database));
             File.Copy(verifiedBackup, workingReplica, false);
             var result = new ResilientMigrationResult { Mode = "ReplicaTemporaria", WorkingCopy = workingReplica, SwapBackup = swapBackup };
             var rejected = new List<RejectedRow>();
@@ -152,8 +149,7 @@ namespace Zenvitor.DbUpdater
                         {
                             // Rows that fail to insert are added to rejected and do not stop the
                             // import.
-                            long imported = ImportTable(source, target, verifiedBackup, password, table, rejected);
-                            result.ImportedRows[table] = imported;
+                            result.ImportedRows[table] = ImportTable(source, target, verifiedBackup, password, table, rejected);
                         }
                         foreach (var index in indexes) ExecuteMigrationCommand(target, CreateIndexSql(index), originalRelations, result);
                         result.IndexesRecreated = indexes.Count;
@@ -389,7 +385,7 @@ namespace Zenvitor.DbUpdater
         /// needs 11 (boolean). Kind is compared case-sensitively here.
         /// </summary>
         private static void VerifySchema(OleDbConnection target, IEnumerable<Operation> operations)
-        { foreach (var operation in operations) { var rows = target.GetOleDbSchemaTable(OleDbSchemaGuid.Columns, new object[] { null, null, operation.Table, operation.Column }); if (rows == null || rows.Rows.Count != 1) throw new InvalidOperationException("Verificação final falhou: " + operation.Table + "." + operation.Column); var row = rows.Rows[0]; var type = Convert.ToInt32(row["DATA_TYPE"], CultureInfo.InvariantCulture); var size = row["CHARACTER_MAXIMUM_LENGTH"] == DBNull.Value ? 0 : Convert.ToInt32(row["CHARACTER_MAXIMUM_LENGTH"], CultureInfo.InvariantCulture); bool valid = operation.Kind == "WidenText" ? size >= operation.Size : type == (operation.Kind == "AddLong" ? 3 : 11); if (!valid) throw new InvalidOperationException("Verificação final falhou: " + operation.Table + "." + operation.Column); } }
+        { foreach (var operation in operations) { var rows = target.GetOleDbSchemaTable(OleDbSchemaGuid.Columns, new object[] { null, null, operation.Table, operation.Column }); if (rows == null || rows.Rows.Count != 1) throw new InvalidOperationException("Verificação final falhou: " + operation.Table + "." + operation.Column); var row = rows.Rows[0]; var type = Convert.ToInt32(row["DATA_TYPE"], CultureInfo.InvariantCulture); var size = row["CHARACTER_MAXIMUM_LENGTH"] == DBNull.Value ? 0 : Convert.ToInt32(row["CHARACTER_MAXIMUM_LENGTH"], CultureInfo.InvariantCulture); bool valid = operation.Kind == "WidenText" ? size >= operation.Size : type == (operation.Kind == "AddLong" ? DatabaseService.LongType : DatabaseService.BooleanType); if (!valid) throw new InvalidOperationException("Verificação final falhou: " + operation.Table + "." + operation.Column); } }
         /// <summary>
         /// Creates the ledger table when absent, then deletes and inserts the version's row in one
         /// transaction, so running the same version again leaves a single row with the newer time.
