@@ -15,10 +15,7 @@ using System.Drawing;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using System.Data.OleDb;
-using System.Data;
-using System.Runtime.InteropServices;
 using System.Runtime.ExceptionServices;
-using System.Dynamic;
 using System.Threading.Tasks;
 using Zenvitor.DbUpdater;
 

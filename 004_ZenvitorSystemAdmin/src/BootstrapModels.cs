@@ -3,12 +3,8 @@
  * list, a preview formatted for display, and the options gathered before creating a company.
  */
 using System;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using System.Data.OleDb;
 using System.Collections.Generic;
 using System.Data;
-using Zenvitor.DbUpdater;
 
 namespace Zenvitor.SystemAdmin
 {

@@ -10,7 +10,6 @@ using Microsoft.Win32;
 using System.Drawing;
 using System.Windows.Forms;
 using Zenvitor.DbUpdater;
-using Zenvitor.SystemAdmin;
 namespace Zenvitor.SystemAdmin
 {
     /// <summary>

@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
-using System.Windows.Forms;
 namespace Zenvitor.SystemAdmin {
  internal static class CompanyBootstrap {
   const string CurrentCleanHash="72CB05727054394106261C094ED35A43C027E7F81FDF82AC9D4A6997E11F8FA1";

@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using Zenvitor.DbUpdater;
 
 using Zenvitor.Licensing;
 namespace Zenvitor.SystemAdmin

@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using Zenvitor.Interop.UI;
-using Zenvitor.SystemAdmin;
 
 namespace Zenvitor.SystemAdmin;
 

@@ -1,21 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.Data.Common;
-using System.Data.OleDb;
-using System.Drawing.Imaging;
-using System.Drawing.Printing;
-using System.Drawing.Drawing2D;
-using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.ConstrainedExecution;
-using System.Security.Cryptography;
-using System.ServiceProcess;
-using Microsoft.Win32;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using Zenvitor.DbUpdater;
 namespace Zenvitor.SystemAdmin
 {
     /// <summary>

@@ -1,10 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
-using System.Security.Cryptography;
-using System.ServiceProcess;
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
-using Zenvitor.Interop.UI;
 
 namespace Zenvitor.SystemAdmin
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.OleDb;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Web.Script.Serialization;
 using Zenvitor.DbUpdater;
 

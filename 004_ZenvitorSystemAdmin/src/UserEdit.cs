@@ -1,6 +1,4 @@
 using System.Data;
-using System.Data.OleDb;
-using Zenvitor.DbUpdater;
 using Zenvitor.Interop.Contracts;
 
 namespace Zenvitor.SystemAdmin

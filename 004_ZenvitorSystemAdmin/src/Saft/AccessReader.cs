@@ -1,20 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Data;
 using System.Data.OleDb;
-using System.Drawing.Drawing2D;
-using System.Drawing.Printing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.ServiceProcess;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using System.Xml.Schema;
-using Zenvitor.SystemAdmin.Saft;
 
 namespace Zenvitor.SystemAdmin.Saft
 {
