@@ -9,7 +9,7 @@ internal static class AccessTests{
   if(!Directory.Exists(directory)) throw new DirectoryNotFoundException(directory);
   // The template must match this SHA-256 before anything is copied, so the seeded IDs and
   // looked-up rows line up with a known schema.
-  if(Zenvitor.DbUpdater.DatabaseService.HashFile(model)!="72CB05727054394106261C094ED35A43C027E7F81FDF82AC9D4A6997E11F8FA1") throw new System.InvalidOperationException("Modelo não validado.");
+  if(Zenvitor.DbUpdater.DatabaseService.HashFile(model)!=CompanyBootstrap.CurrentCleanHash) throw new System.InvalidOperationException("Modelo não validado.");
   // Copy refuses to overwrite, so a leftover synthetic-saft.mdb from an earlier run makes this
   // throw.
   string path=Path.Combine(directory,"synthetic-saft.mdb");File.Copy(model,path,false);
@@ -46,7 +46,7 @@ internal static class AccessTests{
   if(snp.Documents.Count(d=>d.Section==Section.Payments)!=1)throw new System.Exception("RC de FE não foi mapeado para Payments.");
   string xml=Path.Combine(directory,"synthetic-access.xml");Exporter.Save(snp,xml);if(Exporter.Validate(xml).Count!=0)throw new System.Exception("XML do adaptador Access inválido.");
   if(DatabaseService.HashFile(path)!=before)throw new System.Exception("A exportação alterou a MDB.");
-  if(DatabaseService.HashFile(model)!="72CB05727054394106261C094ED35A43C027E7F81FDF82AC9D4A6997E11F8FA1")throw new System.Exception("O modelo foi alterado.");
+  if(DatabaseService.HashFile(model)!=CompanyBootstrap.CurrentCleanHash)throw new System.Exception("O modelo foi alterado.");
   ConfigurationTests.Run(session,directory);
   // CreateNew throws if a report from an earlier run is still in the directory.
   using(var w=new StreamWriter(new FileStream(Path.Combine(directory,"saft-access-tests.json"),FileMode.CreateNew)))w.Write(new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(new{pass=6,checks=new[]{"Leitura Jet real do esquema do modelo","Cinco secções do Access para XML/XSD","FE excluído e RC classificado como pagamento","Isolamento entre unidades da mesma DB","SHA-256 da MDB idêntico antes/depois","Modelo original preservado"},note="Registos sintéticos numa cópia nova do modelo; teste técnico sem dados fiscais de clientes."}));
